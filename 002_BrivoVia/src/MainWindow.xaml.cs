@@ -12,7 +12,7 @@ public sealed partial class MainWindow
 {
     /// <summary>
     /// Builds the device card: identity text on the left and the score panel on the right, with the
-    /// details section below. Each part binds to a MainViewModel property by name, so renaming a
+    /// details section below. Each part binds to a VirusViewModel property by name, so renaming a
     /// property there silently breaks its binding here.
     /// </summary>
     static Border DeviceCard()
@@ -24,7 +24,7 @@ public sealed partial class MainWindow
             Foreground = Theme.Text,
             TextWrapping = TextWrapping.Wrap,
         };
-        name.SetBinding(TextBlock.TextProperty, new Binding(nameof(MainViewModel.DeviceTitle)));
+        name.SetBinding(TextBlock.TextProperty, new Binding(nameof(VirusViewModel.DeviceTitle)));
 
         var market = new TextBlock
         {
@@ -33,11 +33,11 @@ public sealed partial class MainWindow
             FontWeight = FontWeights.SemiBold,
             Foreground = Theme.Mint,
         };
-        market.SetBinding(TextBlock.TextProperty, new Binding(nameof(MainViewModel.MarketName)));
+        market.SetBinding(TextBlock.TextProperty, new Binding(nameof(VirusViewModel.MarketName)));
         // The market name line shows only while HasMarketName is true, so no empty line takes
         // space.
         market.SetBinding(UIElement.VisibilityProperty,
-            new Binding(nameof(MainViewModel.HasMarketName)) { Converter = new BoolVisibility() });
+            new Binding(nameof(VirusViewModel.HasMarketName)) { Converter = new BoolVisibility() });
 
         var linkDot = new Ellipse
         {
@@ -49,12 +49,12 @@ public sealed partial class MainWindow
         // The dot and the ADB text both go through ToneBrush from LinkTone, so they always share a
         // colour.
         linkDot.SetBinding(Shape.FillProperty,
-            new Binding(nameof(MainViewModel.LinkTone)) { Converter = new ToneBrush() });
+            new Binding(nameof(VirusViewModel.LinkTone)) { Converter = new ToneBrush() });
 
         var adb = new TextBlock { FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-        adb.SetBinding(TextBlock.TextProperty, new Binding(nameof(MainViewModel.AdbText)));
+        adb.SetBinding(TextBlock.TextProperty, new Binding(nameof(VirusViewModel.AdbText)));
         adb.SetBinding(TextBlock.ForegroundProperty,
-            new Binding(nameof(MainViewModel.LinkTone)) { Converter = new ToneBrush() });
+            new Binding(nameof(VirusViewModel.LinkTone)) { Converter = new ToneBrush() });
 
         var androidText = new TextBlock
         {
@@ -62,11 +62,11 @@ public sealed partial class MainWindow
             Foreground = Theme.Muted,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        androidText.SetBinding(TextBlock.TextProperty, new Binding(nameof(MainViewModel.AndroidText)));
+        androidText.SetBinding(TextBlock.TextProperty, new Binding(nameof(VirusViewModel.AndroidText)));
         // The Android version, ADB text and facts line have their visibility driven through
         // TextVisibility from their own text.
         androidText.SetBinding(UIElement.VisibilityProperty,
-            new Binding(nameof(MainViewModel.AndroidText)) { Converter = new TextVisibility() });
+            new Binding(nameof(VirusViewModel.AndroidText)) { Converter = new TextVisibility() });
 
         var connection = new StackPanel
         {
@@ -78,7 +78,7 @@ public sealed partial class MainWindow
         connection.Children.Add(androidText);
         // The whole connection row, dot included, follows AdbText, not AndroidText.
         connection.SetBinding(UIElement.VisibilityProperty,
-            new Binding(nameof(MainViewModel.AdbText)) { Converter = new TextVisibility() });
+            new Binding(nameof(VirusViewModel.AdbText)) { Converter = new TextVisibility() });
 
         var deviceFacts = new TextBlock
         {
@@ -87,9 +87,9 @@ public sealed partial class MainWindow
             Foreground = Theme.Muted,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        deviceFacts.SetBinding(TextBlock.TextProperty, new Binding(nameof(MainViewModel.DeviceFactsText)));
+        deviceFacts.SetBinding(TextBlock.TextProperty, new Binding(nameof(VirusViewModel.DeviceFactsText)));
         deviceFacts.SetBinding(UIElement.VisibilityProperty,
-            new Binding(nameof(MainViewModel.DeviceFactsText)) { Converter = new TextVisibility() });
+            new Binding(nameof(VirusViewModel.DeviceFactsText)) { Converter = new TextVisibility() });
 
         var ring = new ScoreRing
         {
@@ -97,8 +97,8 @@ public sealed partial class MainWindow
             Height = 76,
         };
         // Value and Tone are passed raw. Only the label below converts ScoreTone to a brush.
-        ring.SetBinding(ScoreRing.ValueProperty, new Binding(nameof(MainViewModel.Score)));
-        ring.SetBinding(ScoreRing.ToneProperty, new Binding(nameof(MainViewModel.ScoreTone)));
+        ring.SetBinding(ScoreRing.ValueProperty, new Binding(nameof(VirusViewModel.Score)));
+        ring.SetBinding(ScoreRing.ToneProperty, new Binding(nameof(VirusViewModel.ScoreTone)));
 
         var caption = new TextBlock
         {
@@ -116,9 +116,9 @@ public sealed partial class MainWindow
             FontWeight = FontWeights.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        label.SetBinding(TextBlock.TextProperty, new Binding(nameof(MainViewModel.ScoreLabel)));
+        label.SetBinding(TextBlock.TextProperty, new Binding(nameof(VirusViewModel.ScoreLabel)));
         label.SetBinding(TextBlock.ForegroundProperty,
-            new Binding(nameof(MainViewModel.ScoreTone)) { Converter = new ToneBrush() });
+            new Binding(nameof(VirusViewModel.ScoreTone)) { Converter = new ToneBrush() });
 
         var scorePanel = new StackPanel
         {
@@ -129,12 +129,12 @@ public sealed partial class MainWindow
         scorePanel.Children.Add(caption);
         scorePanel.Children.Add(label);
         scorePanel.SetBinding(FrameworkElement.ToolTipProperty,
-            new Binding(nameof(MainViewModel.ScoreMeaning)));
+            new Binding(nameof(VirusViewModel.ScoreMeaning)));
         // 20000 ms keeps the score explanation open for 20 seconds instead of the shorter default.
         ToolTipService.SetShowDuration(scorePanel, 20000);
         // The ring, caption and label are hidden together until HasScore is true.
         scorePanel.SetBinding(UIElement.VisibilityProperty,
-            new Binding(nameof(MainViewModel.HasScore)) { Converter = new BoolVisibility() });
+            new Binding(nameof(VirusViewModel.HasScore)) { Converter = new BoolVisibility() });
 
         var header = new Grid();
         // The star column gives the identity text all remaining width. The Auto score column keeps
@@ -195,9 +195,9 @@ public sealed partial class MainWindow
                 Children =
                 {
                     disclaimer,
-                    InfoGroup("Bağlantı · Connection", nameof(MainViewModel.LinkInfo), Theme.Mint),
-                    InfoGroup("Cihaz kimliği · Device Identity", nameof(MainViewModel.IdentityInfo), Theme.Brand),
-                    InfoGroup("Android sistemi · Android System", nameof(MainViewModel.SystemInfo), Theme.Blue),
+                    InfoGroup("Bağlantı · Connection", nameof(VirusViewModel.LinkInfo), Theme.Mint),
+                    InfoGroup("Cihaz kimliği · Device Identity", nameof(VirusViewModel.IdentityInfo), Theme.Brand),
+                    InfoGroup("Android sistemi · Android System", nameof(VirusViewModel.SystemInfo), Theme.Blue),
                 },
             },
         };
@@ -231,7 +231,7 @@ public sealed partial class MainWindow
             HorizontalAlignment = HorizontalAlignment.Left,
             Cursor = System.Windows.Input.Cursors.Hand,
             ToolTip = "Yalnızca bilgi amaçlıdır; virüs tespiti veya kaldırma nedeni değildir.",
-            Template = Theme.HoverTemplate(Theme.Ghost, 6, enterScale: false),
+            Template = Theme.HoverTemplate(Theme.Ghost, 6, border: false),
         };
         AutomationProperties.SetName(toggle, "Teknik ayrıntılar");
         toggle.Click += (_, _) =>
@@ -257,7 +257,7 @@ public sealed partial class MainWindow
         };
         // When HasDeviceInfo is false, the toggle is hidden too, not just the details.
         group.SetBinding(UIElement.VisibilityProperty,
-            new Binding(nameof(MainViewModel.HasDeviceInfo)) { Converter = new BoolVisibility() });
+            new Binding(nameof(VirusViewModel.HasDeviceInfo)) { Converter = new BoolVisibility() });
         AutomationProperties.SetName(group, "Bağlı cihaz bilgileri");
         return group;
     }
@@ -282,7 +282,7 @@ public sealed partial class MainWindow
             Focusable = false,
         };
         // The path is resolved against the inherited DataContext, so each group lists whichever
-        // MainViewModel collection its caller names.
+        // VirusViewModel collection its caller names.
         items.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(path));
         return new Border
         {
@@ -338,7 +338,7 @@ public sealed partial class MainWindow
         copy.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 0, 0, 0));
         copy.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Top);
         copy.SetValue(FrameworkElement.CursorProperty, System.Windows.Input.Cursors.Hand);
-        copy.SetValue(Control.TemplateProperty, Theme.HoverTemplate(Theme.GhostHover, 9, enterScale: false));
+        copy.SetValue(Control.TemplateProperty, Theme.HoverTemplate(Theme.GhostHover, 9, border: false));
         copy.SetValue(FrameworkElement.ToolTipProperty, "Değeri panoya kopyala");
         // Column 1 is Auto, so the button keeps its natural width and the value column shrinks
         // around it.
@@ -412,7 +412,7 @@ public sealed partial class MainWindow
         // DataContext exposes.
         var retry = Theme.Action(
             "Yeniden dene",
-            nameof(MainViewModel.RetryCommand),
+            nameof(VirusViewModel.RetryCommand),
             Theme.Ghost,
             Theme.GhostHover,
             Theme.Text,
@@ -424,7 +424,7 @@ public sealed partial class MainWindow
             Children = { text, retry },
         };
         panel.SetBinding(UIElement.VisibilityProperty,
-            new Binding(nameof(MainViewModel.NeedsAuth)) { Converter = new BoolVisibility() });
+            new Binding(nameof(VirusViewModel.NeedsAuth)) { Converter = new BoolVisibility() });
         return panel;
     }
 }
