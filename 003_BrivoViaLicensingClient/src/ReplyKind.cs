@@ -10,5 +10,9 @@ public enum ReplyKind
     /// </summary>
     Ok,
     Rejected,
+    /// <summary>
+    /// Transport failure, distinct from Rejected; RefreshAsync treats it as transient and keeps the
+    /// local verdict.
+    /// </summary>
     Unreachable,
 }

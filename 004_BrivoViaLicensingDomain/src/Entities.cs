@@ -1,5 +1,7 @@
 namespace BrivoVia.Licensing.Domain;
 
+public enum UserRole { Customer = 1, Admin = 2 }
+
 public sealed class User
 {
     public Guid Id { get; set; }
@@ -34,13 +36,17 @@ public sealed class Shop
     public DateTimeOffset CreatedAt { get; set; }
 }
 
+/// <summary>
+/// Plan values are copied onto each license at creation, so later edits to a plan leave existing
+/// licenses unchanged.
+/// </summary>
 public sealed class Plan
 {
     public Guid Id { get; set; }
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
     public int DurationDays { get; set; }
-    public int DeviceLimit { get; set; }
+    public int DeviceLimit { get; set; } = 1;
     /// <summary>
     /// Money in kuruş (1/100 lira) as integers, e.g. 1250.00 lira is 125000. Null means no list
     /// price.
@@ -48,6 +54,8 @@ public sealed class Plan
     public long? ListPriceKurus { get; set; }
     public bool IsActive { get; set; } = true;
 }
+
+public enum LicenseStatus { Active = 1, Suspended = 2, Revoked = 3 }
 
 public sealed class License
 {
@@ -65,6 +73,9 @@ public sealed class License
     public byte[] EncryptedCode { get; set; } = null!;
     public LicenseStatus Status { get; set; }
     public DateTimeOffset StartsAt { get; set; }
+    /// <summary>
+    /// Exclusive end: a license counts as expired from this instant on, not after it.
+    /// </summary>
     public DateTimeOffset ExpiresAt { get; set; }
     /// <summary>
     /// Copied per license, so it can differ from the plan's DeviceLimit.

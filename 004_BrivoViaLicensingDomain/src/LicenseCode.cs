@@ -35,8 +35,10 @@ public static class LicenseCode
             return null;
         }
 
+        var text = input.Trim().ToUpperInvariant();
         var sb = new StringBuilder();
-        foreach (var raw in input.ToUpperInvariant())
+        // The prefix that Generate writes is dropped first, since its 'O' is not in the alphabet.
+        foreach (var raw in text.StartsWith("TORDEREX", StringComparison.Ordinal) ? text[8..] : text)
         {
             if (raw is ' ' or '-')
             {
@@ -52,13 +54,6 @@ public static class LicenseCode
         }
 
         var core = sb.ToString();
-        // The prefix is stripped only when exactly 19 characters remain. A 16-character body that
-        // starts with TORDEREX is kept whole.
-        if (core is ['S', 'A', 'R', ..] && core.Length == Groups * GroupLength + 3)
-        {
-            core = core[3..];
-        }
-
         return core.Length == Groups * GroupLength ? core : null;
     }
 
