@@ -1,0 +1,9 @@
+namespace PelbeRix.Core.Abstractions;
+
+public interface IServiceJobStore { }
+
+public interface IServiceRecordStore { }
+
+public interface IDeviceProfileRepository { }
+
+public interface IDeviceDetector { }
