@@ -9,6 +9,11 @@ namespace PelbeRix.Infrastructure.Adb;
 
 public sealed class AdbClient(IToolLocator tools) : IAdbClient
 {
+    /// <summary>Uses the tool locator over the saved settings, as the program's container does.</summary>
+    public AdbClient() : this(new Tools.ToolLocator(new Application.Settings.JsonSettingsStore())) { }
+
+    public static string? FindAdb() => new Tools.ToolLocator(new Application.Settings.JsonSettingsStore()).FindAdb();
+
     private static readonly Dictionary<string, string[]> Probes = new(StringComparer.Ordinal)
     {
         ["display"] = ["shell", "dumpsys", "display"],

@@ -6,8 +6,7 @@ public static partial class ApkPull
 {
     /// <summary>
     /// A pull is complete when adb exited 0, printed no "error:" or "failed to", left a non-empty
-    /// file, and, where it
-    /// prints "(N bytes in …)", N equals the local file's length.
+    /// file, and, where it prints "(N bytes in …)", N equals the local file's length.
     /// </summary>
     public static bool IsComplete(int exitCode, string output, long localLength)
     {
