@@ -32,7 +32,7 @@ public static partial class PackageGuard
         if (split <= 8 || split == text.Length - 1) return false;
         var path = text[8..split];
         var name = text[(split + 1)..];
-        if (!path.StartsWith('/') || !IsPackageName(name)) return false;
+        if (!path.StartsWith('/') || !IsSafeName(name)) return false;
         packageName = name;
         apkPath = path;
         return true;
@@ -47,7 +47,7 @@ public static partial class PackageGuard
             var text = line.Trim();
             if (!text.StartsWith("package:", StringComparison.Ordinal)) continue;
             var name = text[(text.LastIndexOf('=') is var split && split > 8 ? split + 1 : 8)..];
-            if (IsPackageName(name)) names.Add(name);
+            if (IsSafeName(name)) names.Add(name);
         }
         return names;
     }
@@ -100,9 +100,4 @@ public static partial class PackageGuard
         }
         return behaviors;
     }
-
-    // Android package names: dot-separated segments of letters, digits and '_', each starting with a letter.
-    private static bool IsPackageName(string name) =>
-        name.Length is > 0 and <= 255 && name.Split('.').All(part =>
-            part.Length > 0 && char.IsAsciiLetter(part[0]) && part.All(c => char.IsAsciiLetterOrDigit(c) || c == '_'));
 }
