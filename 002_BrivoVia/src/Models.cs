@@ -216,3 +216,9 @@ public sealed class LogRow
     // Repeats show as a count, never a second row.
     public string Text => Repeat > 1 ? $"{BaseText}  (×{Repeat})" : BaseText;
 }
+
+public sealed class HistoryRow
+{
+    public HistoryRow(string line) { Line = line; }
+    public string Line { get; }
+}

@@ -216,7 +216,7 @@ public partial class VirusViewModel : ObservableObject
    stages.Mark("ön karar");
    Stage(3,"done",$"{Rows.Count} satır · {Rows.Count(row=>row.Level==ScanLevel.Bad)} tehdit · {Rows.Count(row=>row.Level==ScanLevel.Warn)} incele");
    Stage(4,"run","canlı gözlem sonucu bekleniyor");
-   await ApplyRuntimeAsync(runtimeTask,epoch);
+   await RuntimeCoreAsync(runtimeTask,epoch);
    stages.Mark("canlı gözlem");
    Stage(4,"done","tamamlandı");
    if(epoch!=_epoch)return;

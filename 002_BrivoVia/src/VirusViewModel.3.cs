@@ -11,6 +11,7 @@ using PelbeRix.Scan.Core;
 using PelbeRix.Scan.Core.BrivoVia;
 using PelbeRix.Scan.Core.BrivoVia.Engine;
 using PelbeRix.Core.Abstractions;
+using PelbeRix.Infrastructure.Adb;
 using BrivoVia.Licensing.Client;
 using BrivoVia.Licensing.Domain;
 
@@ -174,12 +175,13 @@ public partial class VirusViewModel : ObservableObject
         var wall = System.Diagnostics.Stopwatch.StartNew();
         var originals = new System.Collections.Concurrent.ConcurrentDictionary<AppRow, PelbeRix.Core.Security.SecurityVerdict>();
         var failedPulls = new System.Collections.Concurrent.ConcurrentBag<AppRow>();
+        _deepTotal = picked.Count; _deepDone = 0;
         await Task.WhenAll(picked.Select(async row =>
         {
             if (epoch != _epoch || budget.IsCancellationRequested) return;
             // The counter is only incremented when the status text is built, so the "done" number
             // is taken from the progress callback.
-            try { await PullAndJudgeAsync(serial, row, folder, gates, (run, total) => Status = $"{run} APK çekiliyor ve inceleniyor — {added()}/{total} tamam", budget.Token); }
+            try { await PullAndJudgeAsync(serial, row, folder, gates, (run, total) => Status = $"{run} APK çekiliyor ve inceleniyor — {added()}/{total} tamam", budget.Token, cache, timings); }
             catch (OperationCanceledException)
             {
                 // An OperationCanceledException with the epoch unchanged counts as a timeout; the
@@ -220,7 +222,7 @@ public partial class VirusViewModel : ObservableObject
             foreach (var row in failedPulls.Distinct())
             {
                 if (epoch != _epoch || budget.IsCancellationRequested) break;
-                await TryRetryPullAsync(serial, row, folder, gates, originals, budget.Token);
+                await TryRetryPullAsync(serial, row, folder, gates, originals, budget.Token, cache, timings);
             }
         }
         _deepTimingText = PelbeRix.Core.Diagnostics.ApkTimingSummary.Format(timings.ToList(), wall.Elapsed, 3);

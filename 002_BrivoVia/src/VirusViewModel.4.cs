@@ -193,9 +193,9 @@ public partial class VirusViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    public partial AppRow Selected { get; set; }
+    public partial AppRow? Selected { get; set; }
 
-    partial void OnSelectedChanged(AppRow value)
+    partial void OnSelectedChanged(AppRow? value)
     {
         // Changing the selection decides whether the per-app actions and the delete button appear,
         // and which commands can execute.
@@ -235,7 +235,7 @@ public partial class VirusViewModel : ObservableObject
     {
         // Switching views always resets the filter mode to "all" and drops the selection, so a
         // previous chip or row never carries over into the new view.
-        FilterMode = "all";
+        Filter = "all";
         View = v;
         // The full app list is shown only for the "lista" view; every other view hides it.
         ShowAllApps = v == "lista";
@@ -256,20 +256,5 @@ public partial class VirusViewModel : ObservableObject
         // the commands while the waiting code resumes.
         HasPrompt = false;
         p.Complete(answer);
-    }
-
-    // Filtro de la vista de aplicaciones.
-    [RelayCommand]
-    private void SetFilter(string mode)
-    {
-        // Clearing the query already triggers ApplyFilter through OnQueryChanged, but with the old
-        // mode; the explicit call at the end applies the new mode.
-        Query = "";
-        // SetFilter always switches to the full view and shows all apps, whatever view was active.
-        FilterMode = mode;
-        View = "view-full";
-        ShowAllApps = true;
-        Selected = null;
-        ApplyFilter();
     }
 }

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelbeRix.Core.Security;
-using PelbeRix.Core.BrivoVia;
 using PelbeRix.Scan.Core.BrivoVia;
 
 namespace BrivoVia;

@@ -13,9 +13,17 @@ public partial class VirusViewModel : ObservableObject
     private void SetFilter(string? key)
     {
         string next = ResultFilter.Normalize(key);
+        // Clearing the query already triggers ApplyFilter through OnQueryChanged, but with the old
+        // filter; the explicit call at the end applies the new one.
+        Query = "";
         // Choosing the active filter again toggles back to "all"; choosing "all" while it is
         // active keeps it at "all".
         Filter = Filter == next && next != "all" ? "all" : next;
+        // SetFilter always switches to the full view and shows all apps, whatever view was active.
+        View = "view-full";
+        ShowAllApps = true;
+        Selected = null;
+        ApplyFilter();
     }
 
     public string ScoreMeaning =>
