@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using PelbeRix.Core;
 using PelbeRix.Core.Security;
 
 namespace BrivoVia;
@@ -40,9 +41,9 @@ public partial class VirusViewModel : ObservableObject
         ThreatCount = Rows.Count(row => row.Level == ScanLevel.Bad);
         ReviewCount = Rows.Count(row => row.Level == ScanLevel.Warn);
         CleanCount = Rows.Count(row => row.Level == ScanLevel.Clean);
-        UncheckedCount = Rows.Count(row => row.ApkAnalysisMissing);
-        PolicyCount = Rows.Count(row => row.Facts?.IsSystemApp == true);
-        PuaCount = Rows.Count(row => row.Level == ScanLevel.Bad && IsPua(row.Decision));
+        UncheckedCount = Rows.Count(row => row.Decision?.Class == DetectionClass.Unverified);
+        PolicyCount = Rows.Count(row => row.Decision?.Class == DetectionClass.Policy);
+        PuaCount = Rows.Count(row => IsPua(row.Decision));
         AppCount = Rows.Count;
         var findings = _device.Checks.Where(check => check.State != CheckState.Clean).ToList();
         var blocked = findings.Count(check => check.State == CheckState.Blocked);
@@ -76,12 +77,12 @@ public partial class VirusViewModel : ObservableObject
 
     private static bool Matches(AppRow row, string filter) => filter switch
     {
-        "threat" => row.Level == ScanLevel.Bad,
-        "review" => row.Level == ScanLevel.Warn,
-        "clean" => row.Level == ScanLevel.Clean,
-        "unchecked" => row.ApkAnalysisMissing,
-        "policy" => row.Facts?.IsSystemApp == true,
-        "pua" => row.Level == ScanLevel.Bad && IsPua(row.Decision),
+        ResultFilter.Threat => row.Level == ScanLevel.Bad,
+        ResultFilter.Review => row.Level == ScanLevel.Warn,
+        ResultFilter.Clean => row.Level == ScanLevel.Clean,
+        ResultFilter.Unchecked => row.Decision?.Class == DetectionClass.Unverified,
+        ResultFilter.Policy => row.Decision?.Class == DetectionClass.Policy,
+        ResultFilter.Pua => IsPua(row.Decision),
         _ => true,
     };
 
