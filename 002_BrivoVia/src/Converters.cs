@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
+using PelbeRix.Core.Detection;
 using PelbeRix.Core.Security;
 
 namespace BrivoVia;
@@ -109,6 +110,35 @@ public sealed class SiteTint : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is PushSite { Spam: true, Active: true } ? Theme.ThreatPill : Theme.Ghost;
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
+}
+
+/// <summary>Bildirim kaynağı → alan adının altındaki yöntem satırı: hangi tarayıcıdan ve bildirim durumu.</summary>
+public sealed class SiteText : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value is PushSite site
+        ? site.Browser + " · " + (site switch
+        {
+            { Spam: true, Active: true } => "reklam bildirimi gönderebiliyor",
+            { Spam: true } => "reklam sitesi, bildirimleri kapalı",
+            _ => "bildirim izni var",
+        })
+        : "";
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
+}
+
+/// <summary>Cihaz bilgisi satırının durumu → değerin rengi.</summary>
+public sealed class InfoTone : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value switch
+    {
+        DeviceInfoState.Missing => Theme.Muted,
+        DeviceInfoState.Warn => Theme.Amber,
+        DeviceInfoState.Bad => Theme.ThreatText,
+        _ => Theme.Text,
+    };
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
 }
