@@ -69,7 +69,8 @@ public static class AdEvidence
     {
         var shows = new Dictionary<string, List<AdShowEvent>>(StringComparer.Ordinal);
         var notified = new Dictionary<string, (DateTime? Time, int Index)>(StringComparer.Ordinal);
-        string? front = null;
+        // The app in front, and the app it came up over (which returning to is not an opening).
+        string? front = null, openedOver = null;
         bool keyguard = false, screenOff = false;
         var index = 0;
         foreach (var item in Events(usageStatsDump))
@@ -77,9 +78,10 @@ public static class AdEvidence
             index++;
             switch (item.Type)
             {
-                case "KEYGUARD_SHOWN": keyguard = true; continue;
+                // Locking or switching off the screen loses which app was in front.
+                case "KEYGUARD_SHOWN": keyguard = true; front = openedOver = null; continue;
+                case "SCREEN_NON_INTERACTIVE": screenOff = true; front = openedOver = null; continue;
                 case "KEYGUARD_HIDDEN": keyguard = false; continue;
-                case "SCREEN_NON_INTERACTIVE": screenOff = true; continue;
                 case "SCREEN_INTERACTIVE": screenOff = false; continue;
                 case "NOTIFICATION_INTERRUPTION" or "NOTIFICATION_SEEN" or "USER_INTERACTION":
                     notified[item.Package] = (item.Time, index); continue;
@@ -89,9 +91,18 @@ public static class AdEvidence
             if (item.Package == front) continue;
             var over = front;
             front = item.Package;
-            if (over is null || IsLauncher(item.Package) || IsSystemUi(item.Package)) continue;
+            if (item.Package == openedOver)
+            {
+                // Back to the app the closed screen had come up over.
+                openedOver = null;
+                continue;
+            }
+            openedOver = over;
+            if (IsLauncher(item.Package) || IsSystemUi(item.Package)) continue;
             string? source =
                 keyguard || screenOff ? "lockscreen"
+                // No app was known to be in front.
+                : over is null ? null
                 : IsLauncher(over) ? "launcher"
                 : RecentlyNotified(notified, item, index) ? "notification"
                 : IsSystemUi(over) ? "systemui"
@@ -99,7 +110,7 @@ public static class AdEvidence
                 : item.TaskRoot is { } root && root != item.Package ? null
                 : "over-app";
             if (source is null) continue;
-            list.Add(new AdShowEvent(item.Time, over, source == "over-app", source));
+            list.Add(new AdShowEvent(item.Time, over ?? "", source == "over-app", source));
         }
         return shows.ToDictionary(pair => pair.Key, pair => new AdShow(pair.Key, pair.Value), StringComparer.Ordinal);
     }
