@@ -1,6 +1,6 @@
-using PelbeRix.Core.Abstractions;
 using PelbeRix.Core.Security;
 using PelbeRix.Infrastructure.Adb;
+using Security.Tests.Infrastructure;
 
 namespace Security.Tests.Core;
 
@@ -13,22 +13,14 @@ public sealed class FakePhoneReaderTests : IDisposable
 
     public FakePhoneReaderTests()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Security.slnx"))) root = Path.GetDirectoryName(root)!;
         // A wrapper gives this test its own phone state folder without touching the process environment.
         var adb = Path.Combine(_folder, "adb");
-        File.WriteAllText(adb, $"#!/bin/sh\nFAKE_PHONE_DIR='{Path.Combine(_folder, "phone")}' exec python3 '{Path.Combine(root, "stubs", "adb", "adb")}' \"$@\"\n");
+        File.WriteAllText(adb, $"#!/bin/sh\nFAKE_PHONE_DIR='{Path.Combine(_folder, "phone")}' exec python3 '{Path.Combine(Phone.Root, "stubs", "adb", "adb")}' \"$@\"\n");
         File.SetUnixFileMode(adb, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        _adb = new AdbClient(new Locator(adb));
+        _adb = new AdbClient(new CountingLocator(adb));
     }
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
-
-    private sealed class Locator(string adb) : IToolLocator
-    {
-        public string? FindAdb() => adb;
-        public string? FindFastboot() => null;
-    }
 
     [Fact]
     public async Task ScanReads_GiveThePhonesApps_Installers_Behaviour_AdEvidence_Checks_AndSites()
