@@ -31,7 +31,7 @@ public class ReaderRuleTests
 
             Packages:
               Package [com.bad.app] (5e6f):
-                applicationInfo=ApplicationInfo{7a8b Hızlı Temizleyici}
+                labelRes=0x0 nonLocalizedLabel=Hızlı Temizleyici icon=0x7f08 banner=0x0
                 versionName=2.0 beta
                 requested permissions:
                   android.permission.SYSTEM_ALERT_WINDOW
@@ -39,7 +39,7 @@ public class ReaderRuleTests
                 install permissions:
                   android.permission.RECEIVE_BOOT_COMPLETED: granted=true
               Package [com.good.app] (9c0d):
-                applicationInfo=ApplicationInfo{1e2f com.good.app}
+                labelRes=0x7f12 nonLocalizedLabel=null icon=0x0 banner=0x0
                 installerPackageName=com.android.vending
 
             Hidden system packages:

@@ -53,22 +53,22 @@ public static partial class PackageGuard
     }
 
     /// <summary>
-    /// App labels from <c>dumpsys package</c>: <c>applicationInfo=ApplicationInfo{hash label}</c>
-    /// carries the label when the app declares a plain one, otherwise the package name (not kept).
+    /// App labels from <c>dumpsys package</c>: the <c>nonLocalizedLabel=</c> of a package's item
+    /// dump ("labelRes=0x7f12 nonLocalizedLabel=Foo icon=0x7f08 banner=0x0"). Apps whose label is
+    /// a resource, or dumps without that line, give none; the caller then falls back.
     /// </summary>
     public static IReadOnlyDictionary<string, string> ReadLabels(string packageCatalog)
     {
+        const string key = "nonLocalizedLabel=";
         var labels = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var (name, lines) in PackageDump.Packages(packageCatalog))
         {
-            var info = lines.FirstOrDefault(line => line.StartsWith("applicationInfo=ApplicationInfo{", StringComparison.Ordinal));
-            if (info is null) continue;
-            var body = info["applicationInfo=ApplicationInfo{".Length..];
-            var space = body.IndexOf(' ');
-            var end = body.LastIndexOf('}');
-            if (space < 0 || end <= space) continue;
-            var label = body[(space + 1)..end].Trim();
-            if (label.Length > 0 && label != name) labels.TryAdd(name, label);
+            var line = lines.FirstOrDefault(item => item.Contains(key, StringComparison.Ordinal));
+            if (line is null) continue;
+            var text = line[(line.IndexOf(key, StringComparison.Ordinal) + key.Length)..];
+            var end = text.IndexOf(" icon=0x", StringComparison.Ordinal);
+            var label = (end < 0 ? text : text[..end]).Trim();
+            if (label is not ("" or "null")) labels.TryAdd(name, label);
         }
         return labels;
     }
