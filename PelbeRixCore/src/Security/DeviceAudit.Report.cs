@@ -8,9 +8,9 @@ public static partial class DeviceAudit
     /// <summary>
     /// Reads the @-sections of the security-state dump (AdbClient.ReadSecurityStateAsync) and
     /// <c>dumpsys notification</c> into the device checks, the web-push sites, the blocked browsers
-    /// and the APK files on storage. Apps in <paramref name="trusted"/> raise no finding for the
-    /// notification, accessibility, role, VPN and install checks. A check's Fix holds only
-    /// commands that <see cref="IsAllowedFix"/> accepts.
+    /// and the APK files on storage. Apps in <paramref name="trusted"/> (the phone's system packages
+    /// and those the user marked safe) raise no finding for the notification, accessibility, role,
+    /// VPN and install checks. A check's Fix holds only commands that <see cref="IsAllowedFix"/> accepts.
     /// </summary>
     public static DeviceReport Parse(string securityState, string notificationDump, IReadOnlySet<string> trusted, DateTime today)
     {
