@@ -172,8 +172,9 @@ public sealed class Decision
     public Decision WithApkAnalysis() =>
         new(Context, Evidence, [.. Gaps.Where(gap => !gap.IsApkAnalysisFailure)], true, PcCertificateKnown, null);
 
+    /// <summary>A size or split/OBB limit is a note; any other failure is a blocking gap.</summary>
     public Decision WithApkAnalysisFailure(AnalysisGapCode code, string detail) =>
-        Copy(gaps: [.. Gaps, new AnalysisGap(code, detail, true)]);
+        Copy(gaps: [.. Gaps, new AnalysisGap(code, detail, code is not (AnalysisGapCode.ApkTooLargeToScan or AnalysisGapCode.BundleOrObbOutOfScope))]);
 
     /// <summary>
     /// The APK content was not analysed (quota, path). A risky app is not shown as clean for it.
