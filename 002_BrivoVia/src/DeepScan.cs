@@ -1,3 +1,4 @@
+using System.IO;
 using PelbeRix.Core.Abstractions;
 using PelbeRix.Core.Diagnostics;
 using PelbeRix.Core.Models;
