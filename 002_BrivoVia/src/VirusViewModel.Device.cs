@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelbeRix.Core.Detection;
 using PelbeRix.Core.Models;
+using PelbeRix.Core.Security;
 
 namespace BrivoVia;
 
@@ -97,8 +98,9 @@ public partial class VirusViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The phone left: running work for it stops, a pending question is answered no and the device
-    /// card is emptied; the rows stay, marked as another device's by _rowsSerial.
+    /// The phone left: running work for it stops, a pending question is answered no, and the device
+    /// card, score and device findings are emptied; the app rows stay, marked as that phone's by
+    /// _rowsSerial.
     /// </summary>
     private void DeviceLost()
     {
@@ -121,6 +123,10 @@ public partial class VirusViewModel : ObservableObject
         IdentityInfo.Clear();
         SystemInfo.Clear();
         History.Clear();
+        HasScore = false;
+        _device = DeviceReport.Empty;
+        DeviceChecks.Clear();
+        Sites.Clear();
         Status = "Telefon bağlantısı kesildi.";
         Write("Usb", Status, "warn", monitor: false);
     }

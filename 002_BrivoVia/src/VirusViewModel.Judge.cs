@@ -58,7 +58,7 @@ public partial class VirusViewModel : ObservableObject
     /// The bases of the threats with their counts, e.g. "tehdit kataloğu (2), APK içeriği (1)".
     /// </summary>
     private static string ThreatBasisText(IEnumerable<DetectionBasis> bases) =>
-        string.Join(", ", bases.GroupBy(basis => basis).OrderByDescending(group => group.Count()).Select(group => group.Key switch
+        string.Join(", ", bases.GroupBy(basis => basis).OrderByDescending(group => group.Count()).Select(group => (group.Key switch
         {
             DetectionBasis.Catalog => "tehdit kataloğu",
             DetectionBasis.Behavior => "cihazda gözlenen davranış",
@@ -66,7 +66,7 @@ public partial class VirusViewModel : ObservableObject
             DetectionBasis.Runtime => "canlı gözlem",
             DetectionBasis.TechnicianReported => "teknisyen kaydı",
             _ => "belirtilmemiş",
-        } + $" ({group.Count()})"));
+        }) + $" ({group.Count()})"));
 
     private static string UsageCoverageText(UsageCoverage coverage) =>
         $"Kullanım geçmişi: {coverage.Packages} uygulamada {coverage.Events} olay"

@@ -42,7 +42,17 @@ public partial class VirusViewModel : ObservableObject
         $"{rows.Count} uygulama telefondan kaldırılacak: "
         + string.Join(", ", rows.Select(row => row.Name).Take(4)) + (rows.Count > 4 ? " …" : "") + ".";
 
-    private async Task DeleteAsync(IReadOnlyList<AppRow> rows, bool manual)
+    /// <summary>
+    /// RemovalPolicy calls this from a pool thread, so the removal runs on the window's thread.
+    /// </summary>
+    private Task DeleteAsync(IReadOnlyList<AppRow> rows, bool manual) =>
+        _ui.InvokeAsync(() => RemoveRowsAsync(rows, manual)).Task.Unwrap();
+
+    /// <summary>
+    /// Uninstalls the confirmed apps one by one through RemoveUserPackageAsync; a removed app's row
+    /// leaves the results, a failed one shows why.
+    /// </summary>
+    private async Task RemoveRowsAsync(IReadOnlyList<AppRow> rows, bool manual)
     {
         var serial = _adbSerial;
         if (DeviceGone(serial) || IsBusy || RowsFromOtherDevice(serial) || !RemoveLicensed()) return;
