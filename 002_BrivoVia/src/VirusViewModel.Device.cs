@@ -107,8 +107,6 @@ public partial class VirusViewModel : ObservableObject
         _scanAbort?.Cancel();
         _runtimeCts?.Cancel();
         StopPhoneOverlay();
-        // The epoch moves on after this, so no earlier run clears IsBusy: the new state owns it.
-        IsBusy = false;
         Progress = 0;
         ProgressText = "";
         _props = null;
