@@ -65,7 +65,7 @@ public sealed class ToneBrush : IValueConverter
 /// <summary>Günlük kanalı → kanal etiketinin mürekkep rengi.</summary>
 public sealed class ChannelBrush : IValueConverter
 {
-    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value as string switch
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => (value as string) switch
     {
         "Usb" => Theme.UsbInk,
         "Tarama" => Theme.ScanInk,
