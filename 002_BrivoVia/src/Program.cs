@@ -46,6 +46,8 @@ public static class Program
             proxy?.Stop();
         };
         splash.Close();
+        // Yoksa ilk açılan pencere (açılış ekranı) ana pencere sayılır.
+        app.MainWindow = window;
         app.ShutdownMode = ShutdownMode.OnMainWindowClose;
         app.Run(window);
     }
