@@ -80,6 +80,8 @@ public sealed class CoreRulesTests
     public void ChannelsAndFixesAreWhitelisted()
     {
         Assert.True(DeviceAudit.IsWebChannel("web:https://news.example.com"));
+        Assert.True(DeviceAudit.IsWebChannel("web:http://news.example:8080;1683052011000"));
+        Assert.False(DeviceAudit.IsWebChannel("web:https://a.com;1\n"));
         Assert.False(DeviceAudit.IsWebChannel("web:https://a.com;reboot"));
         Assert.False(DeviceAudit.IsWebChannel("miscellaneous"));
         Assert.True(DeviceAudit.IsAllowedFix("settings put global package_verifier_enable 1"));

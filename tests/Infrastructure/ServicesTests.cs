@@ -5,9 +5,11 @@ using PelbeRix.Core.Models;
 using PelbeRix.Infrastructure.Data;
 using PelbeRix.Infrastructure.DependencyInjection;
 using PelbeRix.Infrastructure.Drivers;
+using PelbeRix.Infrastructure.Process;
 
 namespace Security.Tests.Infrastructure;
 
+[Collection("fake phone")]
 public sealed class ServicesTests : IDisposable
 {
     private readonly Phone _phone = new();
@@ -68,6 +70,22 @@ public sealed class ServicesTests : IDisposable
 
         foreach (var type in types) Assert.NotNull(provider.GetService(type));
         Assert.Equal(4, provider.GetServices<IChipsetEngine>().Count(engine => engine.Capability == EngineCapability.Unavailable));
-        Assert.Equal(_phone.Tools.FindAdb(), provider.GetRequiredService<IToolLocator>().FindAdb());
+        // The locator reads the settings on every call.
+        var settings = _phone.Settings.Current.Clone();
+        settings.AdbPath = settings.FastbootPath;
+        _phone.Settings.Save(settings);
+        Assert.Equal(settings.FastbootPath, provider.GetRequiredService<IToolLocator>().FindAdb());
+    }
+
+    [Fact]
+    public async Task ProcessRunnerDrainsBothStreamsAndStopsOnTimeoutOrCancel()
+    {
+        var both = await ProcessRunner.RunAsync("python3",
+            ["-c", "import sys; sys.stderr.write('e' * 300000); print('o' * 300000); sys.exit(3)"], CancellationToken.None, 20000);
+        Assert.Equal((3, 300001, 300000), (both.ExitCode, both.Stdout.Length, both.Stderr.Length));
+        string[] sleep = ["-c", "import time; time.sleep(30)"];
+        await Assert.ThrowsAsync<TimeoutException>(() => ProcessRunner.RunAsync("python3", sleep, CancellationToken.None, 300));
+        using var cancel = new CancellationTokenSource(300);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ProcessRunner.RunAsync("python3", sleep, cancel.Token, 20000));
     }
 }

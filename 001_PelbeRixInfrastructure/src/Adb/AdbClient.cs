@@ -466,7 +466,7 @@ public sealed class AdbClient(IToolLocator tools) : IAdbClient
         if (!Core.Security.DeviceAudit.Browsers.Contains(browserPackage, StringComparer.Ordinal) ||
             !Core.Security.DeviceAudit.IsWebChannel(channelId)) return false;
         await RunAsync(["-s", serial, "shell", "cmd", "notification", "set_notification_channel_importance",
-            browserPackage, "0", channelId, "0"], cancellationToken, 20000);
+            browserPackage, "0", "'" + channelId + "'", "0"], cancellationToken, 20000);
         var verify = await RunAsync(["-s", serial, "shell", "dumpsys", "notification"], cancellationToken, 40000);
         // The importance is searched within 220 characters after the channel id; if the channel is
         // absent from the dump, the block is reported as succeeded.

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace PelbeRix.Core.Security;
 
 /// <summary>
@@ -32,14 +34,14 @@ public static partial class DeviceAudit
     ];
 
     /// <summary>
-    /// A site's web-push channel as browsers name it, "web:" and the site's http(s) origin, with only
-    /// characters the device shell takes literally.
+    /// A site's web-push channel as browsers name it: "web:", the site's http(s) origin and an optional
+    /// ";" and creation time, e.g. "web:https://news.example;1683052011000". Nothing else passes, so
+    /// the id holds no quote or space when it is handed to the device shell in single quotes.
     /// </summary>
-    public static bool IsWebChannel(string channelId) =>
-        (channelId.StartsWith("web:https://", StringComparison.Ordinal) ||
-         channelId.StartsWith("web:http://", StringComparison.Ordinal)) &&
-        channelId.Length < 300 &&
-        channelId.All(character => char.IsAsciiLetterOrDigit(character) || character is '.' or ':' or '/' or '-' or '_');
+    public static bool IsWebChannel(string channelId) => WebChannel().IsMatch(channelId);
 
     public static bool IsAllowedFix(string command) => AllowedFixes.Contains(command, StringComparer.Ordinal);
+
+    [GeneratedRegex(@"^web:https?://[A-Za-z0-9.-]{1,253}(:[0-9]{1,5})?(;[0-9]{1,19})?\z")]
+    private static partial Regex WebChannel();
 }
