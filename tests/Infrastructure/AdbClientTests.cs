@@ -8,7 +8,6 @@ using static Security.Tests.Infrastructure.Phone;
 
 namespace Security.Tests.Infrastructure;
 
-[Collection("fake phone")]
 public sealed class AdbClientTests : IDisposable
 {
     private const string WhatsApp = "/data/app/~~w5oTJoBIsUhSAVEqTErtfQ==/com.whatsapp-B2QaWzIRXLzORRk6g13SRQ==/base.apk";
@@ -60,6 +59,7 @@ public sealed class AdbClientTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(jar)!);
         File.WriteAllBytes(jar, [0x50, 0x4B]);
         var labels = await _adb.ReadShellLabelsAsync(Serial, ["com.whatsapp", "com.whatsapp", "bad name", "com.none.here"], _token);
+        File.Delete(jar);
         Assert.Equal(("com.whatsapp", "WhatsApp", "2.23.14.71"), labels.Select(app => (app.Package, app.Label, app.Version)).Single());
         Assert.False(File.Exists(_phone.OnPhone("/data/local/tmp/PelbeRixShell.jar")));
     }

@@ -5,13 +5,10 @@ using PelbeRix.Infrastructure.Tools;
 namespace Security.Tests.Infrastructure;
 
 /// <summary>
-/// A fresh fake phone per test: a temp folder holding the phone's state (FAKE_PHONE_DIR, read by
-/// stubs/adb and stubs/fastboot) and a settings.json pointing the tool locator at those stubs. The
-/// variable is process-wide, so every test that runs the stubs joins this collection.
+/// A fresh fake phone per test: a temp folder holding the phone's state, launchers that run
+/// stubs/adb and stubs/fastboot with FAKE_PHONE_DIR set to it, and a settings.json pointing the tool
+/// locator at those launchers.
 /// </summary>
-[CollectionDefinition("fake phone", DisableParallelization = true)]
-public sealed class PhoneCollection;
-
 public sealed class Phone : IDisposable
 {
     public const string Serial = "R58N12ABCDE";
@@ -29,14 +26,21 @@ public sealed class Phone : IDisposable
         File.WriteAllText(settings, System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, object?>
         {
             ["Language"] = "tr",
-            ["AdbPath"] = Path.Combine(Root, "stubs", "adb", "adb"),
-            ["FastbootPath"] = Path.Combine(Root, "stubs", "fastboot", "fastboot"),
+            ["AdbPath"] = Launcher("adb"),
+            ["FastbootPath"] = Launcher("fastboot"),
             ["AutoScan"] = true,
             ["ConfirmReboot"] = false
         }));
         Settings = new JsonSettingsStore(settings);
         Tools = new ToolLocator(Settings);
-        Environment.SetEnvironmentVariable("FAKE_PHONE_DIR", Path.Combine(Dir, "phone"));
+    }
+
+    private string Launcher(string tool)
+    {
+        var path = Path.Combine(Dir, tool);
+        File.WriteAllText(path, $"#!/bin/sh\nFAKE_PHONE_DIR='{Dir}/phone' exec '{Root}/stubs/{tool}/{tool}' \"$@\"\n");
+        File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
+        return path;
     }
 
     /// <summary>A file of the phone's storage.</summary>

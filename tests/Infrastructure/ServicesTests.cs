@@ -9,7 +9,6 @@ using PelbeRix.Infrastructure.Process;
 
 namespace Security.Tests.Infrastructure;
 
-[Collection("fake phone")]
 public sealed class ServicesTests : IDisposable
 {
     private readonly Phone _phone = new();
@@ -55,7 +54,7 @@ public sealed class ServicesTests : IDisposable
             new("Phone", null, "18D1", "4EE7"), new("MTK Preloader", 28, "0E8D", "2000"), new("Hub", 0, null, null))).Inspect();
 
         Assert.True(report.AdbFound && report.FastbootFound);
-        Assert.EndsWith(Path.Combine("stubs", "adb", "adb"), report.AdbPath);
+        Assert.Equal((Path.Combine(_phone.Dir, "adb"), Path.Combine(_phone.Dir, "fastboot")), (report.AdbPath, report.FastbootPath));
         Assert.Equal([new DriverIssue("MTK Preloader", 28, "0E8D", "2000")], report.Issues);
     }
 
