@@ -28,6 +28,9 @@ public class ReaderRuleTests
                   android.accessibilityservice.AccessibilityService:
                     1a2b com.bad.app/.Access filter 3c4d
                       Action: "android.accessibilityservice.AccessibilityService"
+              Schemes:
+                  http:
+                    5a6b com.good.app/.Web filter 7c8d
 
             Packages:
               Package [com.bad.app] (5e6f):

@@ -72,10 +72,11 @@ internal static class PackageDump
                 if (header != null) Add(result, component, header);
                 continue;
             }
-            // "android.app.action.DEVICE_ADMIN_ENABLED:": an action header of the table.
-            if (parts.Length == 1 && line.EndsWith(':') && line.Contains('.'))
+            // "android.app.action.DEVICE_ADMIN_ENABLED:" heads the components filed under that action;
+            // any other heading ("Schemes:", "http:") ends it.
+            if (line.EndsWith(':'))
             {
-                header = line[..^1];
+                header = parts.Length == 1 && line.Contains('.') ? line[..^1] : null;
                 component = null;
             }
         }
