@@ -49,7 +49,7 @@ internal static partial class DeepScan
         // The pulled file waits on disk under the Staged gate until its analysis is done and it is
         // removed.
         await gates.Staged.WaitAsync(token).ConfigureAwait(false);
-        var local = Path.Combine(folder, packageName + ".apk");
+        var local = Path.Combine(folder, $"{packageName}-{Guid.NewGuid():N}.apk");
         try
         {
             var clock = Stopwatch.StartNew();
