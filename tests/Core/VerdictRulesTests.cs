@@ -53,6 +53,39 @@ public sealed class VerdictRulesTests
         Assert.Equal(ads > 0 ? 1 : 0, verdict.Signals.Count);
     }
 
+    [Theory]
+    [InlineData(true, null, false, TrustBasis.SystemImage)]
+    [InlineData(false, "AB:CD", false, TrustBasis.PlatformSigned)]
+    [InlineData(false, "ef01", true, TrustBasis.PlayStore)]
+    [InlineData(false, "ef01", false, TrustBasis.None)]
+    public void TrustBasisReachesTheDecisionThatDeepScanReads(bool system, string? certificate, bool play, TrustBasis basis)
+    {
+        var facts = App("com.some.app", play, ads: 1) with { IsSystemApp = system, Certificate = certificate };
+        var trust = TrustPolicy.Assess(facts, new TrustContext(["abcd", "AB:CD"]), false);
+        var decision = SecurityEngine.Evaluate(facts, trust).Decision!;
+        Assert.Equal((basis, basis == TrustBasis.None), (decision.Context.Trust, decision.Class != DetectionClass.Clean));
+    }
+
+    [Fact]
+    public void CatalogRematchAddsADigestMatchOnce()
+    {
+        var analysed = Judge(App("com.renamed.app")).WithApkAnalysis();
+        const string sha = "9f2c4e8a1b7d3f60c5e9a2b4d8f1c3e7a6b0d2f4e8c1a3b5d7f9e0c2a4b6d8f1";
+        Assert.Same(analysed, CatalogRematch.Apply(analysed, "com.renamed.app", new string('0', 64), null, null));
+        var matched = CatalogRematch.Apply(analysed, "com.renamed.app", sha, null, null);
+        Assert.Equal((ScanLevel.Critical, Confidence.High), (matched.ToVerdict().Level, matched.Confidence));
+        Assert.Same(matched, CatalogRematch.Apply(matched, "com.renamed.app", sha, null, null));
+        // The APK's own digest outranks a certificate match of another entry.
+        Assert.Equal(ThreatMatchBasis.Sha256, ThreatCatalog.Current.FindMatch("com.android.sys.monitor", null,
+            "3a7f1c9e5b2d8f4a6c0e1b3d5f7a9c2e4b6d8f0a1c3e5b7d9f2a4c6e8b0d1f3a", sha)!.Basis);
+    }
+
+    [Theory]
+    [InlineData("AAAA,bbbb", "")]
+    [InlineData("9F2C4E8A1B7D3F60C5E9A2B4D8F1C3E7A6B0D2F4E8C1A3B5D7F9E0C2A4B6D8F1, 0000000000000000000000000000000000000000000000000000000000000000", "9f2c4e8a1b7d3f60c5e9a2b4d8f1c3e7a6b0d2f4e8c1a3b5d7f9e0c2a4b6d8f1")]
+    [InlineData(null, "")]
+    public void FirstDigestOfASplitApkField(string? field, string first) => Assert.Equal(first, ApkDigest.First(field));
+
     [Fact]
     public void UserMarkedSafeAppIsNeverAThreat()
     {
