@@ -27,7 +27,6 @@ public enum EvidenceStrength
 
 public enum ThreatCategory
 {
-    None,
     Suspicious,
     Adware,
     Pua,

@@ -39,7 +39,8 @@ public static class RemovalPolicy
                     or { Context.Trust: TrustBasis.SystemImage or TrustBasis.PlatformSigned }));
             (ok ? allowed : denied).Add(item);
         }
-        if (allowed.Count > 0 && await confirm(allowed).ConfigureAwait(false)) await remove(allowed).ConfigureAwait(false);
+        // No ConfigureAwait(false): confirm and remove are the caller's window code.
+        if (allowed.Count > 0 && await confirm(allowed)) await remove(allowed);
         return new RemovalOutcome<T>(allowed, denied);
     }
 }
