@@ -56,7 +56,9 @@ public static partial class HelperInstallFlow
             run = await adb.Run(["-s", serial, "shell", "pm", "install", "-r", RemoteApk], 180000, cancellationToken);
             raw = Output(run);
             Step($"{method}: exit {run.ExitCode} {Brief(raw)}");
-            await adb.Run(["-s", serial, "shell", "rm", "-f", RemoteApk], 15000, CancellationToken.None);
+            // The pushed copy is removed even when the caller cancelled; a failed cleanup is ignored.
+            try { await adb.Run(["-s", serial, "shell", "rm", "-f", RemoteApk], 15000, CancellationToken.None); }
+            catch (Exception) { }
             if (!raw.Contains("Success", StringComparison.OrdinalIgnoreCase))
                 return Done(false, InstallCode().Match(raw) is { Success: true } code ? code.Value : "INSTALL_FAILED", method, raw);
         }
@@ -71,7 +73,8 @@ public static partial class HelperInstallFlow
         var path = await adb.Run(["-s", serial, "shell", "pm", "path", packageName], 15000, cancellationToken);
         var remote = path.Stdout.Split('\n', StringSplitOptions.TrimEntries)
             .FirstOrDefault(line => line.StartsWith("package:", StringComparison.Ordinal))?["package:".Length..];
-        var hash = remote is null ? null : await adb.Run(["-s", serial, "shell", "sha256sum", remote], 30000, cancellationToken);
+        // The path the phone reports goes back to its shell only if it is a plain listed APK path.
+        var hash = remote is null || !Security.PackageGuard.IsListedPath(remote) ? null : await adb.Run(["-s", serial, "shell", "sha256sum", remote], 30000, cancellationToken);
         var remoteHash = hash?.Stdout.Split([' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
         Step($"sha256: {remoteHash}");
         if (!remoteHash.Equals(sha256, StringComparison.OrdinalIgnoreCase)) return Done(false, "HASH_MISMATCH", method, raw);
