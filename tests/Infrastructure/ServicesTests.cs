@@ -5,6 +5,7 @@ using PelbeRix.Core.Models;
 using PelbeRix.Infrastructure.Data;
 using PelbeRix.Infrastructure.DependencyInjection;
 using PelbeRix.Infrastructure.Drivers;
+using PelbeRix.Infrastructure.Process;
 
 namespace Security.Tests.Infrastructure;
 
@@ -53,7 +54,7 @@ public sealed class ServicesTests : IDisposable
             new("Phone", null, "18D1", "4EE7"), new("MTK Preloader", 28, "0E8D", "2000"), new("Hub", 0, null, null))).Inspect();
 
         Assert.True(report.AdbFound && report.FastbootFound);
-        Assert.EndsWith(Path.Combine("stubs", "adb", "adb"), report.AdbPath);
+        Assert.Equal((Path.Combine(_phone.Dir, "adb"), Path.Combine(_phone.Dir, "fastboot")), (report.AdbPath, report.FastbootPath));
         Assert.Equal([new DriverIssue("MTK Preloader", 28, "0E8D", "2000")], report.Issues);
     }
 
@@ -68,6 +69,22 @@ public sealed class ServicesTests : IDisposable
 
         foreach (var type in types) Assert.NotNull(provider.GetService(type));
         Assert.Equal(4, provider.GetServices<IChipsetEngine>().Count(engine => engine.Capability == EngineCapability.Unavailable));
-        Assert.Equal(_phone.Tools.FindAdb(), provider.GetRequiredService<IToolLocator>().FindAdb());
+        // The locator reads the settings on every call.
+        var settings = _phone.Settings.Current.Clone();
+        settings.AdbPath = settings.FastbootPath;
+        _phone.Settings.Save(settings);
+        Assert.Equal(settings.FastbootPath, provider.GetRequiredService<IToolLocator>().FindAdb());
+    }
+
+    [Fact]
+    public async Task ProcessRunnerDrainsBothStreamsAndStopsOnTimeoutOrCancel()
+    {
+        var both = await ProcessRunner.RunAsync("python3",
+            ["-c", "import sys; sys.stderr.write('e' * 300000); print('o' * 300000); sys.exit(3)"], CancellationToken.None, 20000);
+        Assert.Equal((3, 300001, 300000), (both.ExitCode, both.Stdout.Length, both.Stderr.Length));
+        string[] sleep = ["-c", "import time; time.sleep(30)"];
+        await Assert.ThrowsAsync<TimeoutException>(() => ProcessRunner.RunAsync("python3", sleep, CancellationToken.None, 300));
+        using var cancel = new CancellationTokenSource(300);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ProcessRunner.RunAsync("python3", sleep, cancel.Token, 20000));
     }
 }
