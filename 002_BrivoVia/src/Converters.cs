@@ -118,7 +118,7 @@ public sealed class SiteTint : IValueConverter
 public sealed class SiteText : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value is PushSite site
-        ? site.Browser + " · " + (site switch
+        ? VirusViewModel.BrowserName(site.Browser) + " · " + (site switch
         {
             { Spam: true, Active: true } => "reklam bildirimi gönderebiliyor",
             { Spam: true } => "reklam sitesi, bildirimleri kapalı",

@@ -27,7 +27,7 @@ public partial class VirusViewModel : ObservableObject
     /// <summary>
     /// A captured serial counts only while it is still the connected phone.
     /// </summary>
-    private bool DeviceGone(string? serial) => serial is null || !string.Equals(serial, _adbSerial, StringComparison.Ordinal);
+    private bool DeviceGone([System.Diagnostics.CodeAnalysis.NotNullWhen(false)] string? serial) => serial is null || !string.Equals(serial, _adbSerial, StringComparison.Ordinal);
 
     /// <summary>
     /// Actions on the scan results apply only to the phone that was scanned.

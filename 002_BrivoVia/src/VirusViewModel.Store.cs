@@ -16,9 +16,9 @@ public partial class VirusViewModel : ObservableObject
     private static readonly string HistoryFile = Path.Combine(SetupKit.ToolsRoot, "history.tsv");
 
     /// <summary>
-    /// The user's trusted packages, also handed to the device audit.
+    /// The phone's system packages and the user's trusted ones, handed to the device audit.
     /// </summary>
-    private IReadOnlySet<string> Trusted => _safe;
+    private IReadOnlySet<string> Trusted => _safe.Union(_systemPackages).ToHashSet(StringComparer.Ordinal);
 
     private static HashSet<string> LoadSafe()
     {
