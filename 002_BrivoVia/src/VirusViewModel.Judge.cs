@@ -80,7 +80,7 @@ public partial class VirusViewModel : ObservableObject
         values.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value)) ?? "";
 
     /// <summary>
-    /// A readable name from a package name: its last part, split at '_' and capitalised, e.g.
+    /// A readable name from a package name: its last part, split at '_' or '-' and capitalised, e.g.
     /// "com.example.flash_light" gives "Flash Light".
     /// </summary>
     private static string Pretty(string packageName)

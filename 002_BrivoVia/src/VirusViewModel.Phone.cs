@@ -44,12 +44,7 @@ public partial class VirusViewModel : ObservableObject
                 if (epoch != _epoch) return null;
                 string text;
                 try { text = await _adb.ReadScanFileAsync(serial, HelperReport, CancellationToken.None); }
-                catch (Exception)
-                {
-                    // A link that drops for a moment is waited for; a phone that stays gone ends the wait.
-                    if (!await WaitForPhoneAsync(serial, TimeSpan.FromSeconds(20))) throw;
-                    continue;
-                }
+                catch (Exception) { text = ""; }
                 var apps = PhoneReport.Read(text);
                 if (apps is not null)
                 {
@@ -57,6 +52,9 @@ public partial class VirusViewModel : ObservableObject
                     Write("Tarama", $"Telefon raporu alındı: {apps.Count} uygulama (listede {expected}).", "text");
                     return apps;
                 }
+                // A link that drops for a moment is waited for; a phone that stays gone ends the wait.
+                if (!await WaitForPhoneAsync(serial, TimeSpan.FromSeconds(20)))
+                    throw new InvalidOperationException("Telefon bağlantısı kesildi.");
                 // Progress runs from 30 toward 55 over the wait.
                 Progress = 30 + (int)(25 * (DateTime.UtcNow - started) / PhoneReportWait);
                 await Task.Delay(1000);

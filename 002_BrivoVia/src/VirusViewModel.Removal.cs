@@ -43,16 +43,10 @@ public partial class VirusViewModel : ObservableObject
         + string.Join(", ", rows.Select(row => row.Name).Take(4)) + (rows.Count > 4 ? " …" : "") + ".";
 
     /// <summary>
-    /// RemovalPolicy calls this from a pool thread, so the removal runs on the window's thread.
-    /// </summary>
-    private Task DeleteAsync(IReadOnlyList<AppRow> rows, bool manual) =>
-        _ui.InvokeAsync(() => RemoveRowsAsync(rows, manual)).Task.Unwrap();
-
-    /// <summary>
     /// Uninstalls the confirmed apps one by one through RemoveUserPackageAsync; a removed app's row
     /// leaves the results, a failed one shows why.
     /// </summary>
-    private async Task RemoveRowsAsync(IReadOnlyList<AppRow> rows, bool manual)
+    private async Task DeleteAsync(IReadOnlyList<AppRow> rows, bool manual)
     {
         var serial = _adbSerial;
         if (DeviceGone(serial) || IsBusy || RowsFromOtherDevice(serial) || !RemoveLicensed()) return;
