@@ -34,7 +34,9 @@ public partial class VirusViewModel : ObservableObject
         _overlayBeat.Tick += (_, _) => PulseOverlay();
         _deviceWatch.Tick += async (_, _) => await WatchDeviceAsync();
         _deviceWatch.Start();
-        _ = WatchDeviceAsync();
+        // Built before the dispatcher runs: the first probe is queued to it, so its awaits resume on
+        // the window thread.
+        _ = _ui.InvokeAsync(WatchDeviceAsync);
     }
 
     private readonly IAdbClient _adb;
