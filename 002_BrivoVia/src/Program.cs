@@ -36,14 +36,14 @@ public static class Program
         splash.Topmost = false;
         if (!LicenseSetup.EnsureLicensed()) return;
 
-        var proxy = StartAdbProxy(services.GetRequiredService<IToolLocator>().FindAdb());
+        StartAdbProxy(services.GetRequiredService<IToolLocator>().FindAdb());
         var model = new VirusViewModel(services);
         var window = new MainWindow { DataContext = model };
         app.Exit += (_, _) =>
         {
             LicenseSetup.Shutdown();
+            // Vekil durdurulmaz: StopPhoneOverlay'in telefona son adb çağrıları da onun portundan geçer.
             model.StopPhoneOverlay();
-            proxy?.Stop();
         };
         splash.Close();
         // Yoksa ilk açılan pencere (açılış ekranı) ana pencere sayılır.
@@ -56,14 +56,12 @@ public static class Program
     /// adb trafiği günlüğü: vekil gerçek adb sunucusunun önünde dinler, günlüğü uygulamanın diğer
     /// dosyalarının yanına yazar. Port dinlenemezse uygulama vekilsiz sürer.
     /// </summary>
-    static AdbProxy? StartAdbProxy(string? adbPath)
+    static void StartAdbProxy(string? adbPath)
     {
-        Directory.CreateDirectory(SetupKit.ToolsRoot);
         var proxy = new AdbProxy(ProxyPort, AdbServerPort, Path.Combine(SetupKit.ToolsRoot, "adb-proxy.log")) { AdbPath = adbPath };
         try { proxy.Start(); }
-        catch (SocketException) { return null; }
+        catch (SocketException) { return; }
         // adb istemcisi sunucu portunu bu değişkenden okur; uygulamanın başlattığı her adb süreci onu devralır.
         Environment.SetEnvironmentVariable("ANDROID_ADB_SERVER_PORT", ProxyPort.ToString(CultureInfo.InvariantCulture));
-        return proxy;
     }
 }
