@@ -40,24 +40,12 @@ public sealed class AllTrueVisibility : IMultiValueConverter
 /// <summary>Ton adı → fırça: "text" ve "muted" yazı renkleri; ok/info/warn/bad ve diğerleri Theme.ToneColor ile.</summary>
 public sealed class ToneBrush : IValueConverter
 {
-    static readonly Dictionary<string, Brush> Tones = new(StringComparer.Ordinal);
-
-    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => (value as string ?? "") switch
     {
-        var tone = value as string ?? "";
-        if (tone == "text") return Theme.Text;
-        if (tone == "muted") return Theme.Muted;
-        lock (Tones)
-        {
-            if (!Tones.TryGetValue(tone, out var brush))
-            {
-                var solid = new SolidColorBrush(Theme.ToneColor(tone));
-                solid.Freeze();
-                Tones[tone] = brush = solid;
-            }
-            return brush;
-        }
-    }
+        "text" => Theme.Text,
+        "muted" => Theme.Muted,
+        var tone => new SolidColorBrush(Theme.ToneColor(tone)),
+    };
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
 }
