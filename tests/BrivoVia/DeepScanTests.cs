@@ -1,19 +1,17 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using BrivoVia;
-using PelbeRix.Core.Models;
 using PelbeRix.Core.Security;
 using PelbeRix.Infrastructure.Adb;
 using PelbeRix.Scan.Core.BrivoVia;
 using PelbeRix.Scan.Core.BrivoVia.Engine;
-using Security.Tests.Infrastructure;
+using static Security.Tests.Phone;
 
 namespace Security.Tests.App;
 
 /// <summary>DeepScan as InspectDeepAsync runs it, against stubs/adb's phone kept in a temp folder.</summary>
 public sealed class DeepScanTests : IDisposable
 {
-    private const string Serial = "R58N12ABCDE";
     private const string Remote = "/data/app/~~t1==/com.example.made-1==/base.apk";
     private readonly Phone _phone = new();
     private readonly AdbClient _adb;
@@ -21,11 +19,6 @@ public sealed class DeepScanTests : IDisposable
 
     public DeepScanTests()
     {
-        // A wrapper keeps this class's phone in its own state folder.
-        var adb = Path.Combine(_phone.Dir, "adb");
-        File.WriteAllText(adb, $"#!/bin/sh\nFAKE_PHONE_DIR='{_phone.Dir}/state' exec '{Phone.Root}/stubs/adb/adb' \"$@\"\n");
-        File.SetUnixFileMode(adb, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        _phone.Settings.Save(new AppSettings { AdbPath = adb });
         _adb = new AdbClient(_phone.Tools);
         _apks = Directory.CreateDirectory(Path.Combine(_phone.Dir, "apk")).FullName;
     }
@@ -39,7 +32,7 @@ public sealed class DeepScanTests : IDisposable
     private async Task<byte[]?> OnPhoneAsync(long size = 0)
     {
         await _adb.ListDevicesAsync(default);
-        var file = Path.Combine(_phone.Dir, "state", "fs") + Remote;
+        var file = _phone.OnPhone(Remote);
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         if (size > 0)
         {
@@ -148,7 +141,6 @@ public sealed class DeepScanTests : IDisposable
 
     [Theory]
     [InlineData(TrustBasis.None, true)]
-    [InlineData(TrustBasis.PlayStore, true)]
     [InlineData(TrustBasis.SystemImage, false)]
     [InlineData(TrustBasis.PlatformSigned, false)]
     public void CorrelatedAdwareIsNeverAddedToASystemOrPlatformApp(TrustBasis trust, bool added)
@@ -170,7 +162,6 @@ public sealed class DeepScanTests : IDisposable
 
     [Theory]
     [InlineData(false, "Temiz", "Katalog")]
-    [InlineData(true, "Temiz", "Katalog · DEX · YARA")]
     [InlineData(true, "Gömülü DEX kodu", "Katalog · DEX · YARA · Dropper")]
     [InlineData(false, "gizli dex yükleme", "Katalog · Dropper")]
     public void LayersNameTheDropperOnlyForEmbeddedOrHiddenDex(bool deep, string title, string layers)

@@ -1,26 +1,18 @@
 using PelbeRix.Core.Security;
 using PelbeRix.Infrastructure.Adb;
-using Security.Tests.Infrastructure;
+using static Security.Tests.Phone;
 
 namespace Security.Tests.Core;
 
 /// <summary>The scan's reads of the fake phone (stubs/adb) through 001's AdbClient and the PelbeRix.Core readers.</summary>
 public sealed class FakePhoneReaderTests : IDisposable
 {
-    private const string Serial = "R58N12ABCDE";
-    private readonly string _folder = Directory.CreateTempSubdirectory("readers-phone-").FullName;
+    private readonly Phone _phone = new();
     private readonly AdbClient _adb;
 
-    public FakePhoneReaderTests()
-    {
-        // A wrapper gives this test its own phone state folder without touching the process environment.
-        var adb = Path.Combine(_folder, "adb");
-        File.WriteAllText(adb, $"#!/bin/sh\nFAKE_PHONE_DIR='{Path.Combine(_folder, "phone")}' exec python3 '{Path.Combine(Phone.Root, "stubs", "adb", "adb")}' \"$@\"\n");
-        File.SetUnixFileMode(adb, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        _adb = new AdbClient(new CountingLocator(adb));
-    }
+    public FakePhoneReaderTests() => _adb = new AdbClient(_phone.Tools);
 
-    public void Dispose() => Directory.Delete(_folder, recursive: true);
+    public void Dispose() => _phone.Dispose();
 
     [Fact]
     public async Task ScanReads_GiveThePhonesApps_Installers_Behaviour_AdEvidence_Checks_AndSites()

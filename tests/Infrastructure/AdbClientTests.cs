@@ -4,7 +4,7 @@ using PelbeRix.Core.Abstractions;
 using PelbeRix.Core.Models;
 using PelbeRix.Infrastructure.Adb;
 using PelbeRix.Infrastructure.Fastboot;
-using static Security.Tests.Infrastructure.Phone;
+using static Security.Tests.Phone;
 
 namespace Security.Tests.Infrastructure;
 
@@ -194,4 +194,14 @@ public sealed class AdbClientTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() => _adb.ListThirdPartyPackagesAsync(gone, _token));
         await Assert.ThrowsAsync<InvalidOperationException>(() => _adb.CaptureScreenAsync(gone, Path.Combine(_phone.Dir, "s.png"), _token));
     }
+}
+
+/// <summary>
+/// A locator that counts lookups, to show a refused call never reached the point of starting adb.
+/// </summary>
+public sealed class CountingLocator(string? adb) : IToolLocator
+{
+    public int Calls;
+    public string? FindAdb() { Calls++; return adb; }
+    public string? FindFastboot() { Calls++; return null; }
 }

@@ -10,6 +10,5 @@ public enum ChipsetFamily
 
 public enum EngineCapability
 {
-    Unavailable,
-    Available
+    Unavailable
 }

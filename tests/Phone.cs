@@ -1,8 +1,7 @@
 using PelbeRix.Application.Settings;
-using PelbeRix.Core.Abstractions;
 using PelbeRix.Infrastructure.Tools;
 
-namespace Security.Tests.Infrastructure;
+namespace Security.Tests;
 
 /// <summary>
 /// A fresh fake phone per test: a temp folder holding the phone's state, launchers that run
@@ -54,14 +53,4 @@ public sealed class Phone : IDisposable
         while (!File.Exists(Path.Combine(dir.FullName, "Security.slnx"))) dir = dir.Parent!;
         return dir.FullName;
     }
-}
-
-/// <summary>
-/// A locator that counts lookups, to show a refused call never reached the point of starting adb.
-/// </summary>
-public sealed class CountingLocator(string? adb = null) : IToolLocator
-{
-    public int Calls;
-    public string? FindAdb() { Calls++; return adb; }
-    public string? FindFastboot() { Calls++; return null; }
 }
