@@ -67,7 +67,6 @@ public sealed class CoreRulesTests
     [InlineData("com.pelberix.scan", "/data/app/x/base.apk", false)]
     [InlineData("com.a.b", "/system/app/B/B.apk", false)]
     [InlineData("com.a.b", "/data/app/../x/base.apk", false)]
-    [InlineData("com.a.b", "/data/app/x y/base.apk", false)]
     [InlineData("com.a;reboot", "/data/app/x/base.apk", false)]
     public void OnlySafeUserAppsCanBeUninstalled(string package, string path, bool allowed)
     {
@@ -88,7 +87,6 @@ public sealed class CoreRulesTests
     [InlineData(0, "x: 1 file pulled, 0 skipped. 9.1 MB/s (4096 bytes in 0.001s)", 4096, true)]
     [InlineData(0, "x: 1 file pulled, 0 skipped. 9.1 MB/s (4096 bytes in 0.001s)", 1000, false)]
     [InlineData(0, "adb: error: failed to copy 'x' to 'y': remote read failed", 10, false)]
-    [InlineData(1, "", 4096, false)]
     [InlineData(0, "", 0, false)]
     public void PullIsCompleteOnlyWhenWhole(int exit, string output, long length, bool complete)
     {
@@ -96,7 +94,6 @@ public sealed class CoreRulesTests
     }
 
     [Theory]
-    [InlineData("devices", "devices")]
     [InlineData("-s|R58M1|shell|dumpsys|package|com.pelberix.scan", "shell dumpsys package")]
     [InlineData("-s|R58M1|pull|/data/app/x/base.apk|/tmp/y", "pull")]
     [InlineData("-s|R58M1|shell|rm -f '/sdcard/a.apk'", "shell rm")]

@@ -16,7 +16,7 @@ public sealed class FirmwareAnalyzerTests : IDisposable
     private const string Scatter = "- partition_index: SYS0\n  partition_name: preloader\n- partition_index: SYS1\n  partition_name: boot\n";
 
     /// <summary>A payload.bin header (CrAU, version 2) with a manifest naming two partitions.</summary>
-    internal static byte[] Payload(params string[] partitions)
+    private static byte[] Payload(params string[] partitions)
     {
         var manifest = new List<byte> { 0x08, 0x80, 0x20 };
         foreach (var name in partitions)
