@@ -96,8 +96,11 @@ public sealed class AdbClientTests : IDisposable
 
         Assert.True(await _adb.BlockBrowserNotificationsAsync(Serial, "com.android.chrome", _token));
         Assert.Contains("@blocked\ncom.android.chrome\n@end", await _adb.ReadSecurityStateAsync(Serial, _token));
-        Assert.True(await _adb.BlockNotificationChannelAsync(Serial, "com.android.chrome", "web:https://news-prize.example", _token));
-        Assert.Matches(@"mId='web:https://news-prize\.example'[^}]*mImportance=0,",
+        // A channel id with its creation time: the ';' must reach the device shell inside quotes.
+        var dump = Path.Combine(_phone.Dir, "phone", "dumpsys", "notification.txt");
+        File.WriteAllText(dump, File.ReadAllText(dump).Replace("news-prize.example'", "news-prize.example;1683052011000'"));
+        Assert.True(await _adb.BlockNotificationChannelAsync(Serial, "com.android.chrome", "web:https://news-prize.example;1683052011000", _token));
+        Assert.Matches(@"mId='web:https://news-prize\.example;1683052011000'[^}]*mImportance=0,",
             await _adb.ReadDumpAsync(Serial, "notification", _token));
 
         Assert.True(await _adb.RunAllowedFixAsync(Serial, "settings put global development_settings_enabled 0", _token));

@@ -17,6 +17,7 @@ public sealed class CoreRulesTests
             "192.168.1.5:5555\tunauthorized\r\nemulator-5554\tno permissions\r\n\r\n");
         Assert.Equal([new("R58M1", AdbState.Device), new("192.168.1.5:5555", AdbState.Unauthorized),
             new("emulator-5554", AdbState.Unknown)], devices);
+        foreach (var device in devices) SerialRules.Ensure(device.Serial);
 
         var props = AdbPropertyParser.Parse("[ro.product.model]: [SM-A515F]\r\n[ro.empty]: []\ngarbage\n[half]: [x\n[ro.product.model]: [B]\n");
         Assert.Equal(new Dictionary<string, string> { ["ro.product.model"] = "B", ["ro.empty"] = "" }, props);
