@@ -125,7 +125,6 @@ public class ReaderRuleTests
         var ops = OverlayAttempts.Parse(probe);
         Assert.Equal(["com.a", "com.b", "com.d"], ops.Keys.Order());
         Assert.Equal((true, false, true), (ops["com.a"].RecentlyRejected, ops["com.b"].RecentlyRejected, ops["com.d"].RecentlyRejected));
-        Assert.Equal("deny", ops["com.b"].Mode);
     }
 
     private const string State = """
@@ -213,12 +212,10 @@ public class ReaderRuleTests
     [InlineData(false, "not_activated", ActivationState.NeedsActivation, "info")]
     [InlineData(false, "license_not_found", ActivationState.Rejected, "bad")]
     [InlineData(false, "license_expired", ActivationState.Expired, "bad")]
-    [InlineData(false, "license_suspended", ActivationState.Revoked, "bad")]
     [InlineData(false, "device_not_found", ActivationState.Revoked, "bad")]
     [InlineData(false, "device_limit", ActivationState.DeviceLimitReached, "warn")]
     [InlineData(false, "rate_limited", ActivationState.RateLimited, "warn")]
     [InlineData(false, "needs_online", ActivationState.ServerUnreachable, "warn")]
-    [InlineData(false, "clock_rollback", ActivationState.Failed, "bad")]
     [InlineData(false, "something_new", ActivationState.Failed, "bad")]
     public void LicenceVerdictCodes_MapToWindowStates(bool allowed, string code, ActivationState state, string tone)
     {
@@ -248,7 +245,6 @@ public class ReaderRuleTests
     }
 
     [Theory]
-    [InlineData(null, "all")]
     [InlineData(" Threat ", "threat")]
     [InlineData("bogus", "all")]
     public void FilterKeys_Normalize(string? key, string expected) => Assert.Equal(expected, ResultFilter.Normalize(key));

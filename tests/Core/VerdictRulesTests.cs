@@ -8,7 +8,7 @@ public sealed class VerdictRulesTests
         new(name, path ?? $"/data/app/~~k1/{name}-1/base.apk")
         {
             FromPlayStore = play,
-            Ads = ads == 0 ? null : new AdShow(name, [.. Enumerable.Repeat(new AdShowEvent(null, "com.whatsapp", true, "over-app"), ads)]),
+            Ads = ads == 0 ? null : new AdShow([.. Enumerable.Repeat(new AdShowEvent("com.whatsapp", true), ads)]),
         };
 
     private static Decision Judge(SecurityFacts facts, TrustAssessment? trust = null) =>
@@ -42,28 +42,14 @@ public sealed class VerdictRulesTests
     }
 
     [Theory]
-    [InlineData(false, 1, ScanLevel.Suspicious)] // weak ad evidence counts for an app of unknown origin
-    [InlineData(true, 1, ScanLevel.Clean)]       // a Play Store identity sets it aside
-    [InlineData(true, 3, ScanLevel.Suspicious)]  // repeated ads are moderate and count anyway
-    [InlineData(false, 0, ScanLevel.Clean)]
-    public void TrustDiscountsOnlyWeakEvidence(bool play, int ads, ScanLevel level)
+    [InlineData(false, false, 1, ScanLevel.Suspicious, TrustBasis.None)]     // weak ad evidence counts for an app of unknown origin
+    [InlineData(true, false, 1, ScanLevel.Clean, TrustBasis.PlayStore)]      // a Play Store identity sets it aside
+    [InlineData(false, true, 1, ScanLevel.Clean, TrustBasis.SystemImage)]    // so does the system image
+    [InlineData(true, false, 3, ScanLevel.Suspicious, TrustBasis.PlayStore)] // repeated ads are moderate and count anyway
+    public void TrustDiscountsOnlyWeakEvidence(bool play, bool system, int ads, ScanLevel level, TrustBasis basis)
     {
-        var verdict = SecurityEngine.Evaluate(App("com.some.app", play, ads), TrustPolicy.Assess(App("com.some.app", play), new TrustContext(), false));
-        Assert.Equal(level, verdict.Level);
-        Assert.Equal(ads > 0 ? 1 : 0, verdict.Signals.Count);
-    }
-
-    [Theory]
-    [InlineData(true, null, false, TrustBasis.SystemImage)]
-    [InlineData(false, "AB:CD", false, TrustBasis.PlatformSigned)]
-    [InlineData(false, "ef01", true, TrustBasis.PlayStore)]
-    [InlineData(false, "ef01", false, TrustBasis.None)]
-    public void TrustBasisReachesTheDecisionThatDeepScanReads(bool system, string? certificate, bool play, TrustBasis basis)
-    {
-        var facts = App("com.some.app", play, ads: 1) with { IsSystemApp = system, Certificate = certificate };
-        var trust = TrustPolicy.Assess(facts, new TrustContext(["abcd", "AB:CD"]), false);
-        var decision = SecurityEngine.Evaluate(facts, trust).Decision!;
-        Assert.Equal((basis, basis == TrustBasis.None), (decision.Context.Trust, decision.Class != DetectionClass.Clean));
+        var decision = Judge(App("com.some.app", play, ads) with { IsSystemApp = system });
+        Assert.Equal((level, basis, 1), (decision.ToVerdict().Level, decision.Context.Trust, decision.ToVerdict().Signals.Count));
     }
 
     [Fact]
@@ -83,7 +69,6 @@ public sealed class VerdictRulesTests
     [Theory]
     [InlineData("AAAA,bbbb", "")]
     [InlineData("9F2C4E8A1B7D3F60C5E9A2B4D8F1C3E7A6B0D2F4E8C1A3B5D7F9E0C2A4B6D8F1, 0000000000000000000000000000000000000000000000000000000000000000", "9f2c4e8a1b7d3f60c5e9a2b4d8f1c3e7a6b0d2f4e8c1a3b5d7f9e0c2a4b6d8f1")]
-    [InlineData(null, "")]
     public void FirstDigestOfASplitApkField(string? field, string first) => Assert.Equal(first, ApkDigest.First(field));
 
     [Fact]

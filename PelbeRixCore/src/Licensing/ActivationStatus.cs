@@ -59,7 +59,7 @@ public static class ActivationStatus
         {
             "not_activated" => (ActivationState.NeedsActivation, "Lisans etkinleştirilmemiş",
                 "Bu bilgisayar için lisans etkinleştirilmemiş. Lisans kodunuzu girip Etkinleştir'e basın.", "info"),
-            "license_not_found" or "invalid_code" or "rejected" => (ActivationState.Rejected, "Lisans kodu kabul edilmedi",
+            "license_not_found" or "rejected" => (ActivationState.Rejected, "Lisans kodu kabul edilmedi",
                 "Girilen kod geçerli bir lisansa ait değil. Kodu kontrol edip yeniden deneyin.", "bad"),
             "wrong_device" => (ActivationState.Rejected, "Lisans bu bilgisayara ait değil",
                 "Lisans belgesi başka bir bilgisayar için verilmiş. Kodu bu bilgisayarda yeniden etkinleştirin.", "bad"),
@@ -77,7 +77,7 @@ public static class ActivationStatus
                 "Bu bilgisayar lisansa kayıtlı değil. Lisans kodunuzla yeniden etkinleştirin.", "bad"),
             "device_limit" => (ActivationState.DeviceLimitReached, "Bilgisayar sınırı dolu",
                 "Bu lisansın bilgisayar sınırı dolu. Eski bilgisayarın lisanstan çıkarılması gerekiyor.", "warn"),
-            "rate_limited" or "too_many_requests" or "too_many_attempts" => (ActivationState.RateLimited, "Çok fazla deneme",
+            "rate_limited" => (ActivationState.RateLimited, "Çok fazla deneme",
                 "Kısa sürede çok fazla deneme yapıldı. Birkaç dakika bekleyip yeniden deneyin.", "warn"),
             "server_unreachable" => (ActivationState.ServerUnreachable, "Lisans sunucusuna ulaşılamadı",
                 "İnternet bağlantınızı kontrol edip Tekrar doğrula'ya basın.", "warn"),

@@ -16,11 +16,11 @@ public sealed class UsageCoverage
     public bool HasEvents => Events > 0;
 }
 
-/// <summary>One time an app came to the front, and how it got there.</summary>
+/// <summary>One time an app came to the front from another context.</summary>
 /// <param name="Over">The app that was in front before it.</param>
-/// <param name="Qualified">Opened over another app with no user cue: counts as an ad shown.</param>
-/// <param name="Source">"over-app", or the benign cause: "launcher", "notification", "lockscreen", "systemui".</param>
-public sealed record AdShowEvent(DateTime? Time, string Over, bool Qualified, string Source);
+/// <param name="Qualified">Opened over another app with no user cue: counts as an ad shown. Otherwise
+/// benign: from the launcher, a notification, the lock screen or system UI.</param>
+public sealed record AdShowEvent(string Over, bool Qualified);
 
 public sealed class AdShowSummary
 {
@@ -30,22 +30,17 @@ public sealed class AdShowSummary
     public int BenignEvents { get; init; }
     /// <summary>How many different apps it opened over (variety).</summary>
     public int DistinctHosts { get; init; }
-    public DateTime? LastQualified { get; init; }
 }
 
 /// <summary>The foreground openings of one app in the usage history.</summary>
-public sealed class AdShow(string packageName, IReadOnlyList<AdShowEvent> events)
+public sealed class AdShow(IReadOnlyList<AdShowEvent> events)
 {
-    public string PackageName { get; } = packageName;
-    public IReadOnlyList<AdShowEvent> Events { get; } = events;
-
     /// <summary>Null when the app was seen in front but never came there from another context.</summary>
     public AdShowSummary? Summary { get; } = events.Count == 0 ? null : new AdShowSummary
     {
         QualifiedEvents = events.Count(item => item.Qualified),
         BenignEvents = events.Count(item => !item.Qualified),
         DistinctHosts = events.Where(item => item.Qualified).Select(item => item.Over).Distinct(StringComparer.Ordinal).Count(),
-        LastQualified = events.LastOrDefault(item => item.Qualified)?.Time,
     };
 }
 
@@ -99,20 +94,17 @@ public static class AdEvidence
             }
             openedOver = over;
             if (IsLauncher(item.Package) || IsSystemUi(item.Package)) continue;
-            string? source =
-                keyguard || screenOff ? "lockscreen"
+            bool? qualified =
+                keyguard || screenOff ? false
                 // No app was known to be in front.
                 : over is null ? null
-                : IsLauncher(over) ? "launcher"
-                : RecentlyNotified(notified, item, index) ? "notification"
-                : IsSystemUi(over) ? "systemui"
+                : IsLauncher(over) || RecentlyNotified(notified, item, index) || IsSystemUi(over) ? false
                 // The front app opened this screen in its own task (a share, a link): not a pop-up.
                 : item.TaskRoot is { } root && root != item.Package ? null
-                : "over-app";
-            if (source is null) continue;
-            list.Add(new AdShowEvent(item.Time, over ?? "", source == "over-app", source));
+                : true;
+            if (qualified is { } ad) list.Add(new AdShowEvent(over ?? "", ad));
         }
-        return shows.ToDictionary(pair => pair.Key, pair => new AdShow(pair.Key, pair.Value), StringComparer.Ordinal);
+        return shows.ToDictionary(pair => pair.Key, pair => new AdShow(pair.Value), StringComparer.Ordinal);
     }
 
     /// <summary>How many app-open events the dump holds, over how many apps and which time span.</summary>

@@ -22,7 +22,7 @@ public static partial class DeviceAudit
     /// Every fix the audit may offer, each undoing one risky setting the security-state dump reads:
     /// developer options, the package verifier, a global proxy and an always-on VPN.
     /// </summary>
-    public static IReadOnlyList<string> AllowedFixes { get; } =
+    private static readonly IReadOnlyList<string> AllowedFixes =
     [
         "settings put global development_settings_enabled 0",
         "settings put global package_verifier_enable 1",

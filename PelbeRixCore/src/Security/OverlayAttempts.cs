@@ -4,17 +4,14 @@ using System.Text.RegularExpressions;
 namespace PelbeRix.Core.Security;
 
 /// <summary>What <c>appops get &lt;pkg&gt; SYSTEM_ALERT_WINDOW</c> says about one app.</summary>
-public sealed class OverlayAttempt(string mode, TimeSpan? rejectedAgo)
+/// <param name="rejectedAgo">How long ago Android last refused the app a window over other apps.</param>
+public sealed class OverlayAttempt(TimeSpan? rejectedAgo)
 {
-    /// <summary>The op mode: allow, deny, ignore or default.</summary>
-    public string Mode { get; } = mode;
-    /// <summary>How long ago Android last refused the app a window over other apps.</summary>
-    public TimeSpan? RejectedAgo { get; } = rejectedAgo;
     /// <summary>
     /// The app tried to draw over other apps in the last 24 hours and Android refused it. Not a
     /// shown ad: clean apps do this too.
     /// </summary>
-    public bool RecentlyRejected => RejectedAgo is { } ago && ago <= TimeSpan.FromHours(24);
+    public bool RecentlyRejected { get; } = rejectedAgo <= TimeSpan.FromHours(24);
 }
 
 /// <summary>Reads the overlay probe: an <c>@pkg</c> line, then that package's appops output.</summary>
@@ -28,7 +25,7 @@ public static partial class OverlayAttempts
     {
         var result = new Dictionary<string, OverlayAttempt>(StringComparer.Ordinal);
         string? package = null;
-        string? mode = null;
+        var listed = false;
         TimeSpan? rejected = null;
         foreach (var raw in appOpsDump.Replace("\r", "").Split('\n'))
         {
@@ -40,10 +37,7 @@ public static partial class OverlayAttempts
                 continue;
             }
             if (package is null) continue;
-            var op = line.IndexOf("SYSTEM_ALERT_WINDOW: ", StringComparison.Ordinal);
-            // "Uid mode: SYSTEM_ALERT_WINDOW: default" is the uid's mode; the package line follows it.
-            if (op >= 0 && (mode is null || !line.StartsWith("Uid mode:", StringComparison.Ordinal)))
-                mode = line[(op + 21)..].Split(';')[0].Trim();
+            listed |= line.Contains("SYSTEM_ALERT_WINDOW: ", StringComparison.Ordinal);
             foreach (Match match in RejectAgo().Matches(line))
                 rejected = Shorter(rejected, Duration(match.Groups[1].Value));
         }
@@ -52,8 +46,8 @@ public static partial class OverlayAttempts
 
         void Flush()
         {
-            if (package != null && mode != null) result[package] = new OverlayAttempt(mode, rejected);
-            mode = null;
+            if (package != null && listed) result[package] = new OverlayAttempt(rejected);
+            listed = false;
             rejected = null;
         }
     }
