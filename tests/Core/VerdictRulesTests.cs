@@ -66,6 +66,10 @@ public sealed class VerdictRulesTests
             "3a7f1c9e5b2d8f4a6c0e1b3d5f7a9c2e4b6d8f0a1c3e5b7d9f2a4c6e8b0d1f3a", sha)!.Basis);
     }
 
+    [Fact]
+    public void CorrelatedAdwareProfileIsLeftToDeepScansTrustCheck() =>
+        Assert.Empty(StaticFindings.ToEvidence([StaticSignalLabels.Describe("correlated_adware_profile", "static", "x")!], false, "", "", ""));
+
     [Theory]
     [InlineData("AAAA,bbbb", "")]
     [InlineData("9F2C4E8A1B7D3F60C5E9A2B4D8F1C3E7A6B0D2F4E8C1A3B5D7F9E0C2A4B6D8F1, 0000000000000000000000000000000000000000000000000000000000000000", "9f2c4e8a1b7d3f60c5e9a2b4d8f1c3e7a6b0d2f4e8c1a3b5d7f9e0c2a4b6d8f1")]

@@ -16,14 +16,10 @@ public static class StaticSignalLabels
     private static readonly Dictionary<string, (string Title, ThreatCategory Category, bool Strong)> Known = new(StringComparer.Ordinal)
     {
         ["embedded_dex"] = ("Gömülü DEX kodu", ThreatCategory.Dropper, true),
-        ["embedded_apk"] = ("Gömülü APK paketi", ThreatCategory.Dropper, true),
         ["hidden_dex"] = ("Gizli DEX yükleme", ThreatCategory.Dropper, true),
         ["sms_abuse"] = ("SMS okuma/gönderme kodu", ThreatCategory.Spyware, true),
-        ["accessibility_abuse"] = ("Erişilebilirlik ile ekran denetimi", ThreatCategory.Spyware, true),
         ["overlay_ads"] = ("Üstte reklam penceresi kodu", ThreatCategory.Adware, true),
         ["aggressive_ad_sdk"] = ("Agresif reklam SDK'sı", ThreatCategory.Adware, false),
-        ["dynamic_code_loading"] = ("Çalışırken kod yükleme", ThreatCategory.Suspicious, false),
-        ["hidden_launcher_icon"] = ("Başlatıcı simgesini gizleme", ThreatCategory.Suspicious, true),
         ["correlated_adware_profile"] = ("Korelasyonlu reklam profili", ThreatCategory.Adware, false),
     };
 
@@ -41,11 +37,12 @@ public static class StaticFindings
 {
     /// <summary>
     /// One piece of evidence per signal, and, when the engine's category is backed by strong
-    /// signals, one strong piece for the category itself.
+    /// signals, one strong piece for the category itself. The correlated adware profile gives none
+    /// here: DeepScan adds it only for apps outside the system image.
     /// </summary>
     public static List<Evidence> ToEvidence(IReadOnlyList<StaticSignal> signals, bool strongCategory, string title, string summary, string category)
     {
-        var evidence = signals.Select(signal => new Evidence("SV-ST-" + signal.Id.ToUpperInvariant(), SecurityEngine.RuleSet,
+        var evidence = signals.Where(signal => signal.Id != "correlated_adware_profile").Select(signal => new Evidence("SV-ST-" + signal.Id.ToUpperInvariant(), SecurityEngine.RuleSet,
             EvidenceKind.StaticFinding, signal.Strong ? EvidenceStrength.Moderate : EvidenceStrength.Weak, "BrivoViaEngine",
             signal.Title, signal.Detail, 20, signal.Category)).ToList();
         if (strongCategory)
