@@ -46,8 +46,7 @@ public static partial class PackageGuard
         {
             var text = line.Trim();
             if (!text.StartsWith("package:", StringComparison.Ordinal)) continue;
-            var name = text[(text.LastIndexOf('=') is var split && split > 8 ? split + 1 : 8)..];
-            if (IsSafeName(name)) names.Add(name);
+            if (IsSafeName(text[8..])) names.Add(text[8..]);
         }
         return names;
     }
