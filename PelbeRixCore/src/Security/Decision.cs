@@ -217,7 +217,7 @@ public sealed class Decision
             : Class == DetectionClass.Unverified
                 ? Unverified!
                 : "Katalog, kurulum kaynağı ve davranış kontrollerinde risk kanıtı bulunmadı."
-                  + (_discounted > 0 ? $" {_discounted} zayıf işaret güvenilir kimlik nedeniyle karara katılmadı." : "");
+                  + (_discounted > 0 ? $" {_discounted} işaret güvenilir kimlik nedeniyle karara katılmadı." : "");
         return new SecurityVerdict(Level, badge, headline, summary,
             Evidence.Select(item => new SecuritySignal(item.Title, item.Detail)).ToList(), this);
     }
