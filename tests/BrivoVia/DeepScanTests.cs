@@ -80,10 +80,12 @@ public sealed class DeepScanTests : IDisposable
     [Fact]
     public async Task DeviceMissingAfterTheWaitAbortsTheScanWithAPullGap()
     {
+        var wait = DeepScan.ReconnectWait;
         DeepScan.ReconnectWait = TimeSpan.Zero;
         using var gates = new DeepScan.Gates();
 
         var (verdict, analyzed, _, _) = await AnalyzeAsync(gates, new ApkAnalysisCache(_phone.Dir), "R58N99ZZZZZ");
+        DeepScan.ReconnectWait = wait;
 
         Assert.False(analyzed);
         Assert.True(gates.Abort.IsCancellationRequested);
