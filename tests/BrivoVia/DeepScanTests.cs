@@ -148,7 +148,7 @@ public sealed class DeepScanTests : IDisposable
     public void CorrelatedAdwareIsNeverAddedToASystemOrPlatformApp(TrustBasis trust, bool added)
     {
         var merged = DeepScan.Merge(Clean(trust), Report("", "correlated_adware_profile"));
-        Assert.Equal(added, merged.Decision!.Evidence.Any(item => item.RuleId == "SV-AD-CORRELATED"));
+        Assert.Equal(added ? ["SV-AD-CORRELATED"] : [], merged.Decision!.Evidence.Select(item => item.RuleId));
     }
 
     [Fact]
