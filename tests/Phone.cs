@@ -12,7 +12,7 @@ public sealed class Phone : IDisposable
 {
     public const string Serial = "R58N12ABCDE";
 
-    private static readonly string Root = FindRoot();
+    internal static readonly string Root = FindRoot();
 
     public string Dir { get; } = Directory.CreateTempSubdirectory("pelberix-phone").FullName;
     public JsonSettingsStore Settings { get; }

@@ -44,14 +44,21 @@ public sealed class AdbProxyTests : IDisposable
         return File.Exists(_log) ? File.ReadAllText(_log) : "";
     }
 
-    [Fact]
-    public async Task Forwards_a_request_and_a_sync_send_both_ways_and_logs_them_with_the_serial_masked()
+    /// <summary>A proxy in front of a TCP peer that the test plays as the adb server.</summary>
+    (TcpListener Server, AdbProxy Proxy, int Listen) StartAgainstPeer()
     {
         var server = new TcpListener(IPAddress.Loopback, 0);
         server.Start();
         var listen = FreePort();
         var proxy = new AdbProxy(listen, ((IPEndPoint)server.LocalEndpoint).Port, _log);
         proxy.Start();
+        return (server, proxy, listen);
+    }
+
+    [Fact]
+    public async Task Forwards_a_request_and_a_sync_send_both_ways_and_logs_them_with_the_serial_masked()
+    {
+        var (server, proxy, listen) = StartAgainstPeer();
         byte[] request = [.. Smart("host:transport:R58M41ABCDE"), .. Smart("sync:")];
         byte[] send = [.. Sync("SEND", 23, Encoding.UTF8.GetBytes("/sdcard/Download/x.apk,")), .. Sync("DATA", 5, "hello"u8.ToArray()), .. Sync("DONE", 0)];
         try
@@ -92,11 +99,7 @@ public sealed class AdbProxyTests : IDisposable
     [Fact]
     public async Task Bytes_that_are_no_smartsocket_request_are_passed_on_as_a_raw_stream()
     {
-        var server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
-        var listen = FreePort();
-        var proxy = new AdbProxy(listen, ((IPEndPoint)server.LocalEndpoint).Port, _log);
-        proxy.Start();
+        var (server, proxy, listen) = StartAgainstPeer();
         try
         {
             var peer = Task.Run(() =>

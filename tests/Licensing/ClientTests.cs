@@ -28,9 +28,7 @@ public class ClientTests
     [Fact]
     public async Task Activation_against_the_licence_server_stub_is_refused_after_the_identity_is_saved()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Security.slnx"))) root = Path.GetDirectoryName(root)!;
-        using var stub = Process.Start(new ProcessStartInfo("python3", [Path.Combine(root, "stubs", "licence-server", "licence_server.py"), "0"])
+        using var stub = Process.Start(new ProcessStartInfo("python3", [Path.Combine(Phone.Root, "stubs", "licence-server", "licence_server.py"), "0"])
             { RedirectStandardOutput = true, UseShellExecute = false })!;
         try
         {
