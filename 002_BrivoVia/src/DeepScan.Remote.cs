@@ -21,9 +21,13 @@ internal static partial class DeepScan
         var sha256 = ApkDigest.First(knownSha256);
         if (sha256.Length == 0) sha256 = await adb.ReadRemoteSha256Async(serial, remotePath, token).ConfigureAwait(false) ?? "";
 
-        // The same APK (same digest) analysed before is not pulled again.
-        if (sha256.Length > 0 && cache?.TryGet(sha256) is { } cached)
-            return (cached, true, sha256, Timing(size, TimeSpan.Zero, TimeSpan.Zero, fromCache: true));
+        // The same APK (same digest) analysed before is not pulled again: its stored report is
+        // applied to the row's current verdict as a fresh analysis would be.
+        if (sha256.Length > 0 && cache?.TryGet<CorrelationReport>(sha256) is { } cached)
+        {
+            var (verdict, digest) = ApplyReport(current, packageName, cached, identity);
+            return (verdict, true, digest.Length > 0 ? digest : sha256, Timing(size, TimeSpan.Zero, TimeSpan.Zero, fromCache: true));
+        }
 
         // A catalogue entry for this very APK (its digest or signing certificate) decides it
         // without a pull.
@@ -71,7 +75,7 @@ internal static partial class DeepScan
                 () => InspectCoreAsync(local, packageName, current, token, identity), token).ConfigureAwait(false);
             // An analysis cut short by a cancel or an abort is no result of its own.
             token.ThrowIfCancellationRequested();
-            if (report is not null && digest.Length > 0) cache?.Put(digest, verdict);
+            if (report is not null && digest.Length > 0) cache?.Put(digest, report);
             return (verdict, report is not null, digest.Length > 0 ? digest : sha256,
                 Timing(size, pull, clock.Elapsed, pulled: true, analyzed: report is not null));
         }

@@ -71,10 +71,14 @@ public sealed class DeepScanTests : IDisposable
         Assert.True(verdict.Decision.LimitedAnalysis);
         Assert.Empty(Directory.GetFiles(_apks));
 
-        // The same APK again is not pulled: its result comes from the cache by digest.
-        var again = await AnalyzeAsync(gates, cache);
+        // The same APK again is not pulled: its cached report is applied to the row's verdict of now,
+        // whose ad evidence stays beside the APK's gap and digest.
+        var ads = SecurityEngine.Evaluate(Core.VerdictRulesTests.App("com.example.made", ads: 3, path: Remote), new TrustAssessment(TrustBasis.None));
+        var again = await DeepScan.AnalyzeRemoteAsync(_adb, Serial, "com.example.made", Remote, ads, _apks, "", cache, gates, default);
         Assert.True(again.Analyzed && again.Timing!.FromCache && !again.Timing.Pulled);
         Assert.Equal((sha256, gap.Detail), (again.Sha256, again.Verdict.Decision!.Gaps.Single().Detail));
+        Assert.Equal(ScanLevel.Suspicious, again.Verdict.Level);
+        Assert.Equal(ads.Decision!.Evidence, again.Verdict.Decision.Evidence);
     }
 
     [Fact]

@@ -181,21 +181,4 @@ public sealed class VerdictRulesTests
         Assert.Equal(same, ReferenceEquals(final, current));
         Assert.Equal(current.Evidence.Count, final.Evidence.Count);
     }
-
-    [Fact]
-    public void AnalysisCacheKeepsAVerdictByDigest()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "verdict-cache-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var cache = new ApkAnalysisCache(folder);
-            var digest = new string('a', 64);
-            var verdict = Judge(App("com.system.update.service")).WithApkAnalysisFailure(AnalysisGapCode.Timeout, "süre").ToVerdict();
-            Assert.Null(cache.TryGet(digest));
-            cache.Put(digest, verdict);
-            var back = cache.TryGet(digest.ToUpperInvariant())!;
-            Assert.Equal((verdict.Level, verdict.Headline, DetectionClass.Malware, 1), (back.Level, back.Headline, back.Decision!.Class, back.Decision.Gaps.Count));
-        }
-        finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
-    }
 }
