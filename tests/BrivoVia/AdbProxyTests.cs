@@ -5,7 +5,7 @@ using BrivoVia.App.Scanner;
 
 namespace Security.Tests.BrivoVia;
 
-// B15: the app's adb traffic passes AdbProxy on its way to the adb server and is logged.
+// The app's adb traffic passes AdbProxy on its way to the adb server and is logged.
 public sealed class AdbProxyTests : IDisposable
 {
     readonly string _log = Path.Combine(Path.GetTempPath(), $"adb-proxy-{Guid.NewGuid():N}.log");

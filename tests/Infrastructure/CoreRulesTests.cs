@@ -118,23 +118,16 @@ public sealed class CoreRulesTests
     }));
 
     [Theory]
-    [InlineData(true, "Success", "versionCode=16 minSdk=24", "ab12", "", "adb-install")]
-    [InlineData(false, "Success", "versionCode=16", "ab12", "APK_MISSING", "")]
-    [InlineData(true, "Failure [INSTALL_FAILED_UPDATE_INCOMPATIBLE: sig]", "", "", "INSTALL_FAILED_UPDATE_INCOMPATIBLE", "pm-install")]
-    [InlineData(true, "Success", "", "ab12", "NOT_INSTALLED", "adb-install")]
-    [InlineData(true, "Success", "versionCode=12\nversionCode=15", "ab12", "VERSION_LOW", "adb-install")]
-    [InlineData(true, "Success", "versionCode=17", "ffff", "HASH_MISMATCH", "adb-install")]
-    public async Task HelperInstallReportsEachFailure(bool apk, string install, string dumpsys, string sha, string code, string method)
+    [InlineData("Success", "versionCode=16 minSdk=24", "ab12", "", "adb-install")]
+    [InlineData("Failure [INSTALL_FAILED_UPDATE_INCOMPATIBLE: sig]", "", "", "INSTALL_FAILED_UPDATE_INCOMPATIBLE", "pm-install")]
+    [InlineData("Success", "", "ab12", "NOT_INSTALLED", "adb-install")]
+    [InlineData("Success", "versionCode=12\nversionCode=15", "ab12", "VERSION_LOW", "adb-install")]
+    [InlineData("Success", "versionCode=17", "ffff", "HASH_MISMATCH", "adb-install")]
+    public async Task HelperInstallReportsEachFailure(string install, string dumpsys, string sha, string code, string method)
     {
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "-PelbeRixScan.apk");
-        if (apk) File.WriteAllBytes(path, [1]);
-        try
-        {
-            var result = await HelperInstallFlow.InstallAsync(Runner(install, dumpsys, sha), "R58M1", path, "AB12", 16,
-                "com.pelberix.scan", null, CancellationToken.None);
-            Assert.Equal((code.Length == 0, code, method), (result.Installed, result.FailureCode, result.Method));
-            if (apk) Assert.Contains(install.Split(' ')[0], result.Raw);
-        }
-        finally { File.Delete(path); }
+        var result = await HelperInstallFlow.InstallAsync(Runner(install, dumpsys, sha), "R58M1", "PelbeRixScan.apk", "AB12", 16,
+            "com.pelberix.scan", null, CancellationToken.None);
+        Assert.Equal((code.Length == 0, code, method), (result.Installed, result.FailureCode, result.Method));
+        Assert.Contains(install.Split(' ')[0], result.Raw);
     }
 }

@@ -24,7 +24,7 @@ public class ClientTests
         }
     }
 
-    // C1: the client joined as LicenseSetup joins it, against stubs/licence-server.
+    // The client joined as LicenseSetup joins it, against stubs/licence-server.
     [Fact]
     public async Task Activation_against_the_licence_server_stub_is_refused_after_the_identity_is_saved()
     {
@@ -110,7 +110,6 @@ public class ClientTests
         Assert.Equal(1, server.Calls);
     }
 
-    // C2
     [Fact]
     public async Task Refresh_without_a_bound_device_keeps_the_local_verdict_and_stays_offline()
     {
@@ -187,7 +186,7 @@ public class ClientTests
         Assert.True(server.Calls >= 3);
     }
 
-    // C3: the offline verdict from the stored state alone.
+    // The offline verdict from the stored state alone.
     [Theory]
     [InlineData("none", "not_activated")]
     [InlineData("tampered", "state_tampered")]
@@ -232,7 +231,6 @@ public class ClientTests
         if (state.EndsWith("_long") || state.EndsWith("_ended")) Assert.True(store.Cache.HighWaterMark >= now);
     }
 
-    // C4
     [Fact]
     public void Gate_denies_without_a_client_and_with_a_denying_one_and_installs_once()
     {
@@ -246,7 +244,6 @@ public class ClientTests
         Assert.Throws<InvalidOperationException>(() => LicenseGate.Install(client));
     }
 
-    // C5
     sealed class Answer(Func<HttpRequestMessage, CancellationToken, HttpResponseMessage> answer) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => Task.FromResult(answer(request, ct));

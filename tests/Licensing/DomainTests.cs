@@ -10,7 +10,6 @@ public class DomainTests
     static License Licence(LicenseStatus status = LicenseStatus.Active, double days = 10, int limit = 1) =>
         new() { Status = status, ExpiresAt = Now.AddDays(days), DeviceLimit = limit };
 
-    // D1
     [Fact]
     public void Generated_code_normalizes_in_every_spelling_to_one_hash_and_hint()
     {
@@ -41,7 +40,6 @@ public class DomainTests
         Assert.Null(LicenseCode.Hash(input));
     }
 
-    // D2
     [Fact]
     public void New_licence_copies_the_plan_and_its_document_ends_with_it()
     {
@@ -95,7 +93,6 @@ public class DomainTests
         Assert.Equal(["3 Ay", "1 Yıl", "Ömür boyu", "30 gün"], new[] { 90, 365, LicenseRules.LifetimeDays, 30 }.Select(LicenseRules.DurationLabel));
     }
 
-    // D3
     [Fact]
     public void Signed_document_verifies_only_unaltered_and_under_its_own_key()
     {
@@ -133,7 +130,7 @@ public class DomainTests
         Assert.ThrowsAny<InvalidOperationException>(() => key.Export(NSec.Cryptography.KeyBlobFormat.RawPrivateKey));
     }
 
-    // D4: RFC 6238 secret "12345678901234567890".
+    // RFC 6238 secret "12345678901234567890".
     const string RfcSecret = "GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ";
 
     [Fact]

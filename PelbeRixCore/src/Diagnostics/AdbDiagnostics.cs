@@ -60,11 +60,8 @@ public static class AdbDiagnostics
 
     private sealed class Scope(string key, long started) : IDisposable
     {
-        private int _disposed;
-
         public void Dispose()
         {
-            if (Interlocked.Exchange(ref _disposed, 1) == 1) return;
             var timing = Timings.GetOrAdd(key, _ => new Timing());
             Interlocked.Increment(ref timing.Count);
             Interlocked.Add(ref timing.Ticks, Stopwatch.GetTimestamp() - started);

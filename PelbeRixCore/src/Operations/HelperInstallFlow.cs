@@ -41,8 +41,6 @@ public static partial class HelperInstallFlow
         HelperInstallResult Done(bool installed, string code, string method, string raw) =>
             new() { Installed = installed, FailureCode = code, Method = method, Raw = raw, Trace = trace.ToString().TrimEnd() };
 
-        if (!File.Exists(apkPath)) return Done(false, "APK_MISSING", "", "");
-
         var method = "adb-install";
         var run = await adb.Run(["-s", serial, "install", "-r", apkPath], 180000, cancellationToken);
         var raw = Output(run);
@@ -73,8 +71,7 @@ public static partial class HelperInstallFlow
         var path = await adb.Run(["-s", serial, "shell", "pm", "path", packageName], 15000, cancellationToken);
         var remote = path.Stdout.Split('\n', StringSplitOptions.TrimEntries)
             .FirstOrDefault(line => line.StartsWith("package:", StringComparison.Ordinal))?["package:".Length..];
-        // The path the phone reports goes back to its shell only if it is a plain listed APK path.
-        var hash = remote is null || !Security.PackageGuard.IsListedPath(remote) ? null : await adb.Run(["-s", serial, "shell", "sha256sum", remote], 30000, cancellationToken);
+        var hash = remote is null ? null : await adb.Run(["-s", serial, "shell", "sha256sum", remote], 30000, cancellationToken);
         var remoteHash = hash?.Stdout.Split([' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
         Step($"sha256: {remoteHash}");
         if (!remoteHash.Equals(sha256, StringComparison.OrdinalIgnoreCase)) return Done(false, "HASH_MISMATCH", method, raw);
