@@ -103,4 +103,31 @@ public sealed class FirmwareAnalyzerTests : IDisposable
         Assert.Equal(["payload.bin header was not readable."], new FirmwareAnalyzer().Analyze(bad).Notes);
         Assert.Throws<FileNotFoundException>(() => new FirmwareAnalyzer().Analyze(Path.Combine(_dir, "none.zip")));
     }
+
+    [Theory]
+    // A partition's name length past the int range: that partition is skipped.
+    [InlineData(new byte[] { 0x6A, 0x06, 0x0A, 0xFF, 0xFF, 0xFF, 0xFF, 0x0F })]
+    // A top-level length that overflows once added to the offset: the walk ends there.
+    [InlineData(new byte[] { 0x6A, 0xFE, 0xFF, 0xFF, 0xFF, 0x07 })]
+    public void OversizedPayloadLengthsKeepTheNamesAlreadyRead(byte[] broken)
+    {
+        var data = new List<byte>(Payload("boot"));
+        data.AddRange(broken);
+        data[19] = (byte)(data.Count - 24);
+
+        var report = new FirmwareAnalyzer().Analyze(Write("payload.bin", [.. data]));
+
+        Assert.Equal(["boot"], report.Entries.Select(entry => entry.Name));
+    }
+
+    [Fact]
+    public void ScatterFileIsReadPastTheSniffedHead()
+    {
+        var names = Enumerable.Range(0, 2000).Select(index => $"part{index}").ToList();
+        var text = string.Concat(names.Select(name => $"- partition_index: SYS\n  partition_name: {name}\n"));
+
+        var report = new FirmwareAnalyzer().Analyze(Write("MT6765_Android_scatter.txt", Encoding.UTF8.GetBytes(text)));
+
+        Assert.Equal(names, report.Entries.Select(entry => entry.Name));
+    }
 }

@@ -138,14 +138,23 @@ public sealed class AdbClient(IToolLocator tools) : IAdbClient
         // stderr is drained concurrently with stdout; reading them one after the other could block
         // adb once the unread pipe buffer fills.
         var errors = process.StandardError.ReadToEndAsync(cancellationToken);
-        await using (var file = System.IO.File.Create(destination))
-            await process.StandardOutput.BaseStream.CopyToAsync(file, cancellationToken);
-        await errors;
-        // The timeout covers only the wait for exit after stdout has closed; the copy above is
-        // bounded only by the caller's token.
-        using var timeout = new CancellationTokenSource(15000);
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
-        await process.WaitForExitAsync(linked.Token);
+        try
+        {
+            await using (var file = System.IO.File.Create(destination))
+                await process.StandardOutput.BaseStream.CopyToAsync(file, cancellationToken);
+            await errors;
+            // The timeout covers only the wait for exit after stdout has closed; the copy above is
+            // bounded only by the caller's token.
+            using var timeout = new CancellationTokenSource(15000);
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
+            await process.WaitForExitAsync(linked.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled copy or an exit wait that timed out leaves adb running; it is killed.
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            throw;
+        }
         // A result shorter than 8 bytes is rejected even on exit code 0, so an empty or truncated
         // capture is not treated as a screenshot.
         if (process.ExitCode != 0 || !File.Exists(destination) || new FileInfo(destination).Length < 8)

@@ -37,9 +37,10 @@ public sealed class FirmwareAnalyzer : IFirmwareAnalyzer
             return AnalyzePayloadFile(path);
 
         // Files with no known name are sniffed from their first 64 KiB: a scatter file mentions
-        // partition_name, a build.prop has ro.product. keys.
+        // partition_name, a build.prop has ro.product. keys. A scatter file is then read whole, up
+        // to MaxTextBytes, so partitions past the sample are kept.
         var text = ReadTextHead(path);
-        if (text.Contains("partition_name", StringComparison.OrdinalIgnoreCase)) return AnalyzeScatter(path, text);
+        if (text.Contains("partition_name", StringComparison.OrdinalIgnoreCase)) return AnalyzeScatter(path, ReadTextHead(path, (int)MaxTextBytes));
         if (text.Contains("ro.product.", StringComparison.Ordinal))
             return FromBuildProp(path, "build.prop", text, Array.Empty<FirmwareEntry>());
         return new FirmwareReport

@@ -62,7 +62,7 @@ public static class PayloadManifestReader
                     if (!TryReadVarint(manifest, ref offset, out var length)) return names;
                     // Checked before slicing so a length that overflows int or runs past the
                     // buffer ends parsing instead of throwing.
-                    if (length > int.MaxValue || offset + (int)length > manifest.Length) return names;
+                    if (length > int.MaxValue || (int)length > manifest.Length - offset) return names;
                     var message = manifest.Slice(offset, (int)length);
                     offset += (int)length;
                     if (field == 13)
@@ -93,7 +93,7 @@ public static class PayloadManifestReader
             switch (wire)
             {
                 case 2:
-                    if (!TryReadVarint(message, ref offset, out var length) || offset + (int)length > message.Length) return null;
+                    if (!TryReadVarint(message, ref offset, out var length) || length > (ulong)(message.Length - offset)) return null;
                     if (field == 1) return Encoding.UTF8.GetString(message.Slice(offset, (int)length));
                     offset += (int)length;
                     break;
