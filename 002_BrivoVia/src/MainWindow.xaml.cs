@@ -270,7 +270,9 @@ public sealed partial class MainWindow
     {
         var header = new TextBlock
         {
-            Text = title.ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR")),
+            // The Turkish half is upper-cased in Turkish, the English half after " · " invariantly.
+            Text = string.Join(" · ", title.Split(" · ").Select((part, index) => part.ToUpper(index == 0
+                ? System.Globalization.CultureInfo.GetCultureInfo("tr-TR") : System.Globalization.CultureInfo.InvariantCulture))),
             Foreground = accent,
             FontSize = 11.5,
             FontWeight = FontWeights.Bold,

@@ -118,9 +118,9 @@ public partial class AppRow : CommunityToolkit.Mvvm.ComponentModel.ObservableObj
     {
         Level = verdict.Level;
         var limited = verdict.Level == PelbeRix.Core.Security.ScanLevel.Clean && verdict.Decision?.LimitedAnalysis == true;
-        // Only a Clean verdict with limited analysis gets this suffix. The EndsWith check keeps it
-        // single when a verdict from ToVerdict is applied again.
-        Badge = limited && !verdict.Badge.EndsWith(" · sınırlı analiz", StringComparison.Ordinal)
+        // Only a Clean verdict with limited analysis gets this suffix. The Contains check keeps it
+        // single when a verdict from ToVerdict, which may end in " · teknisyen", is applied again.
+        Badge = limited && !verdict.Badge.Contains(" · sınırlı analiz", StringComparison.Ordinal)
             ? verdict.Badge + " · sınırlı analiz"
             : verdict.Badge;
         // This is added after the limited-analysis suffix and at any level, so a limited

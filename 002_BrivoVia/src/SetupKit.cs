@@ -127,9 +127,9 @@ internal static class SetupKit
     }
 
     /// <summary>
-    /// Makes the downloaded tools visible to other tooling: a platform-tools
-    /// mirror under %LocalAppData%\PelbeRix plus a settings.json with
-    /// AdbPath/FastbootPath pointing at the downloaded binaries.
+    /// Makes the active tools (downloaded, else bundled) visible to other tooling:
+    /// a platform-tools mirror under %LocalAppData%\PelbeRix plus a settings.json
+    /// with AdbPath/FastbootPath pointing at those binaries.
     /// </summary>
     private static void MirrorForLocator()
     {
@@ -138,7 +138,7 @@ internal static class SetupKit
         try
         {
             Directory.CreateDirectory(pelbeRix);
-            CopyTree(PlatformDir, pelbeRix);
+            CopyTree(Path.GetDirectoryName(ActiveAdb())!, pelbeRix);
         }
         catch { }
 
@@ -153,8 +153,8 @@ internal static class SetupKit
             var merged = new Dictionary<string, object?>
             {
                 ["Language"]      = root.TryGetProperty("Language", out var l) ? l.GetString() : "tr",
-                ["AdbPath"]       = AdbExe,
-                ["FastbootPath"]  = FastbootExe,
+                ["AdbPath"]       = ActiveAdb(),
+                ["FastbootPath"]  = ActiveFastboot(),
                 ["AutoScan"]      = !root.TryGetProperty("AutoScan", out var a) || a.GetBoolean(),
                 ["ConfirmReboot"] = root.TryGetProperty("ConfirmReboot", out var c) && c.GetBoolean()
             };
@@ -210,7 +210,9 @@ internal static class SetupKit
             UseShellExecute = true,
             Verb = "runas",
             WindowStyle = ProcessWindowStyle.Hidden,
-            Arguments = $"/c \"{cmd}\" > \"{log}\" 2>&1"
+            // cmd strips the first and last quote of the line, so the whole command is quoted once
+            // more to keep the quotes around both paths.
+            Arguments = $"/c \"\"{cmd}\" > \"{log}\" 2>&1\""
         };
         try
         {

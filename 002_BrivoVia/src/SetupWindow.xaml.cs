@@ -168,6 +168,8 @@ public sealed class SetupWindow : Window
 				Close();
 			}
 		};
+		// Alt+F4 and the system menu are held back the same way.
+		Closing += (_, e) => e.Cancel = _busy;
 		// The caption ignores hit testing so that clicks on the logo and text still drag the
 		// window.
 		var caption = new StackPanel

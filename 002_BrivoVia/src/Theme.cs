@@ -333,10 +333,10 @@ public static class Theme
         <Grid x:Name="Root" Background="Transparent" Width="6">
           <Track x:Name="PART_Track" IsDirectionReversed="True">
             <Track.DecreaseRepeatButton>
-              <RepeatButton Command="ScrollBar.PageUpCommand" Opacity="0" Focusable="False"/>
+              <RepeatButton x:Name="PageBack" Command="ScrollBar.PageUpCommand" Opacity="0" Focusable="False"/>
             </Track.DecreaseRepeatButton>
             <Track.IncreaseRepeatButton>
-              <RepeatButton Command="ScrollBar.PageDownCommand" Opacity="0" Focusable="False"/>
+              <RepeatButton x:Name="PageForward" Command="ScrollBar.PageDownCommand" Opacity="0" Focusable="False"/>
             </Track.IncreaseRepeatButton>
             <Track.Thumb>
               <Thumb>
@@ -353,6 +353,9 @@ public static class Theme
           <Trigger Property="Orientation" Value="Horizontal">
             <Setter TargetName="Root" Property="Width" Value="Auto"/>
             <Setter TargetName="Root" Property="Height" Value="6"/>
+            <Setter TargetName="PART_Track" Property="IsDirectionReversed" Value="False"/>
+            <Setter TargetName="PageBack" Property="Command" Value="{x:Static ScrollBar.PageLeftCommand}"/>
+            <Setter TargetName="PageForward" Property="Command" Value="{x:Static ScrollBar.PageRightCommand}"/>
           </Trigger>
         </ControlTemplate.Triggers>
       </ControlTemplate>

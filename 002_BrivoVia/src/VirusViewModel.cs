@@ -213,7 +213,7 @@ public partial class VirusViewModel : ObservableObject
     Write("Analiz","Sistem uygulaması listesi alınamadı; sistem uygulaması ayrımı sınırlı.","warn",true,false);
     Write("Analiz","Sistem paket listesi hatası: "+ex.Message,"warn",true,false);
    }
-   _usageGap=null;_popupGap=null;
+   _usageGap=null;_popupGap=null;_usageCoverage=AdEvidence.Coverage("");
    // The default is empty so that rows still evaluate with no ad evidence when the usage read
    // throws.
    IReadOnlyDictionary<string,AdShow> ads=new Dictionary<string,AdShow>();
@@ -271,9 +271,9 @@ public partial class VirusViewModel : ObservableObject
    Stage(2,_phoneReportMissing?"warn":"done",_phoneReportMissing?"alınamadı (liste cihaz dökümünden)":phone!=null?phone.Count+" rapor":"0 rapor");
    Stage(3,"run","katalog ve güven kontrolü");
    if(epoch!=_epoch)return;
-   // _phone is replaced only when a report arrived. A null report leaves entries from an earlier
-   // scan in place.
-   if(phone!=null){_phone.Clear();foreach(var item in phone)_phone[item.PackageName]=item;}
+   // _phone holds only this scan's report, so a null report leaves it empty rather than keeping
+   // entries from an earlier scan.
+   _phone.Clear();if(phone!=null){foreach(var item in phone)_phone[item.PackageName]=item;}
    var shellInfo=new Dictionary<string,ShellAppInfo>(StringComparer.Ordinal);
    if(phone==null&&_adbOnlyMode)
    {
@@ -608,8 +608,8 @@ public partial class VirusViewModel : ObservableObject
             finally
             {
                 // A per-app "analysed" line is only written while the scan is current and within
-                // budget, so progress is not counted after an abort.
-                if (epoch == _epoch && !budget.IsCancellationRequested)
+                // budget, so progress is not counted after an abort, and not for an app that failed.
+                if (epoch == _epoch && !budget.IsCancellationRequested && !originals.ContainsKey(row))
                     Write("Analiz", $"{row.PackageName} analiz edildi.", monitor: false, countProgress: true);
             }
             int added() => Interlocked.Increment(ref done);
@@ -766,7 +766,7 @@ public partial class VirusViewModel : ObservableObject
             var notificationChannels = await _adb.ReadDumpAsync(serial, "notification", CancellationToken.None);
             _device = DeviceAudit.Parse(security, notificationChannels, Trusted, DateTime.Today);
         }
-        catch (Exception) { _device = DeviceReport.Empty; }
+        catch (Exception ex) { _device = DeviceReport.Empty; Write("Usb", ex.Message, "bad", monitor: false); }
         OnUi(() =>
         {
             DeviceChecks.Clear();
@@ -1242,6 +1242,7 @@ public partial class VirusViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            if (epoch != _epoch) return;
             Write("Runtime", "Canlı davranış gözlemi tamamlanamadı; statik kararlar korundu.", "warn", false, false);
             Write("Runtime", $"Canlı gözlem hatası: {ex.Message}", "warn", true, false);
         }

@@ -80,6 +80,7 @@ public sealed class AdbProxy
         }
         catch
         {
+            server.Dispose();
             server = RestartAndConnect(id);
             if (server is null)
             {
@@ -113,14 +114,15 @@ public sealed class AdbProxy
         // one thread starts the server after a shutdown.
         lock (_restartLock)
         {
+            TcpClient? again = null;
             try
             {
                 // Arada başka bir iş parçacığı sunucuyu zaten yeniden başlattıysa tekrar başlatma; önce hedefi yokla.
-                var again = new TcpClient();
+                again = new TcpClient();
                 again.Connect(IPAddress.Loopback, _target);
                 return again;
             }
-            catch { }
+            catch { again?.Dispose(); }
             Log(id, "BİLGİ", "gerçek adb sunucusu kapanmış (istemci sürüm uyuşmazlığı nedeniyle kapatmış olabilir); yeniden başlatılıyor");
             try
             {
@@ -128,12 +130,13 @@ public sealed class AdbProxy
                 // Waits at most 10 s for start-server to finish. If the port is still closed
                 // afterwards, the connect below throws and null is returned.
                 using (var process = Process.Start(psi)!) process.WaitForExit(10000);
-                var again = new TcpClient();
+                again = new TcpClient();
                 again.Connect(IPAddress.Loopback, _target);
                 return again;
             }
             catch (Exception ex)
             {
+                again?.Dispose();
                 Log(id, "HATA", $"gerçek adb sunucusu yeniden başlatılamadı: {ex.Message}");
                 return null;
             }
